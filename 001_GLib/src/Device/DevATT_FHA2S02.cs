@@ -1,5 +1,5 @@
 using GLib.IO;
-using Protocol;
+using static GLib.Device.Protocol;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +19,7 @@ namespace GLib.Device
             if (!Regex.IsMatch(portName, reg)) throw new ArgumentOutOfRangeException("串口名称异常");
 
             // The link is fixed at 9600 baud with no parity.
-            this.GConnection = new SerialConnection(new SerialConnectParam(portName, 9600, System.IO.Ports.Parity.None));
+            this.GConnection = new SerialConnection(new SerialConnectParam(portName, 9600, 0));
         }
         public DevATT_FHA2S02(SerialConnection connection) : base(connection)
         {
@@ -28,7 +28,7 @@ namespace GLib.Device
 
         protected override void InitProtocols()
         {
-            this.Protocols = new List<Protocol.Protocol>();
+            this.Protocols = new List<Protocol>();
             // Protocols are found by reflection. Every method on the attenuator protocol class
             // that returns List<byte> and has a ProtocolMode attribute becomes a protocol with the
             // same name.
@@ -39,7 +39,7 @@ namespace GLib.Device
                        let to = mi.GetCustomAttribute<TimeoutAttribute>()
                        let analysis = ana != null ? typeof(ProtDev_ATT_FHA2S02).GetMethod(ana.AnalysisName, new Type[] { typeof(List<byte>) }) : null
                        let timeout = to != null ? to.TimeoutSpan : 0
-                       select new Protocol.Protocol(mi.Name, mode.ProtocolMode, (pms) => mi.Invoke(ProtDev_ATT_FHA2S02.GetInstance(), pms) as List<byte>, analysis != null && mode.ProtocolMode == ProtocolMode.Ask ? (d) =>
+                       select new Protocol(mi.Name, mode.ProtocolMode, (pms) => mi.Invoke(ProtDev_ATT_FHA2S02.GetInstance(), pms) as List<byte>, analysis != null && mode.ProtocolMode == ProtocolMode.Ask ? (d) =>
                        {
                            try
                            {

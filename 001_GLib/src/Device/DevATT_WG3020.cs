@@ -47,7 +47,7 @@ namespace GLib.Device
                                               let timeout = to != null ? to.TimeoutSpan : 0
                                               select new Protocol(mi.Name, mode.ProtocolMode,
                                                                   pms => mi.Invoke(ProtDev_ATT_WG3020.GetInstance(), pms) as List<byte>,
-                                                                  analysis != null && mode.ProtocolMode == ProtocolMode.Sync
+                                                                  analysis != null && mode.ProtocolMode == Protocol.ProtocolMode.Ask
                                                                   ? bytes => {
                                                                       try
                                                                       {

@@ -27,7 +27,7 @@ namespace GLib.Device
             {
                 var p = this.Protocols.First(x => x.Name == "Identify");
 
-                return p.AnalysisResult(data);
+                return (bool)p.AnalysisResult(data);
             });
         }
 
@@ -47,7 +47,7 @@ namespace GLib.Device
                                     .Where(d => d.mi.ReturnType == typeof(List<byte>) && d.mode != null)
                                     .Select(d => new { d, ana = d.mi.GetCustomAttribute(typeof(AnalysisAttribute)) as AnalysisAttribute})
                                     .Select(d => new { d, to = d.d.mi.GetCustomAttribute(typeof(TimeoutAttribute)) as TimeoutAttribute })
-                                    .Select(d => new { d, analysis = d.d.d.ana != null ? typeof(ProtDev_OPM_AQ2200).GetMethod(d.d.d.ana.AnalysisName, new Type[] { typeof(List<byte>) }) : null, })
+                                    .Select(d => new { d, analysis = d.d.ana != null ? typeof(ProtDev_OPM_AQ2200).GetMethod(d.d.ana.AnalysisName, new Type[] { typeof(List<byte>) }) : null, })
                                     .Select(d => new { d, timeout = d.d.to != null ? d.d.to.TimeoutSpan : 0 })
                                     .Select(d => new Protocol(d.d.d.d.d.mi.Name, d.d.d.d.d.mode.ProtocolMode, pms => d.d.d.d.d.mi.Invoke(ProtDev_OPM_AQ2200.GetInstance(), pms) as List<byte>
                                                                                                             , d.d.analysis != null && d.d.d.d.d.mode.ProtocolMode == Protocol.ProtocolMode.Ask ?

@@ -37,7 +37,7 @@ namespace GLib.Device
                                                  mi.Name,
                                                  (mode as ProtocolModeAttribute).ProtocolMode,
                                                  pms => mi.Invoke(ProtProd_FHO1000.GetInstance(), pms) as List<byte>,
-                                                 (analysisMethodInfo != null && (mode as ProtocolModeAttribute).ProtocolMode == ProtocolMode.Active) ? d =>
+                                                 (analysisMethodInfo != null && (mode as ProtocolModeAttribute).ProtocolMode == Protocol.ProtocolMode.Ask) ? d =>
                                                  {
                                                      // An analysis is attached only to Active protocols
                                                      // whose named parser exists with a single List<byte>

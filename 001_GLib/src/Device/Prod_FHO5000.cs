@@ -71,7 +71,7 @@ namespace GLib.Device
                     d.mode.ProtocolMode,
                     new OrderDelegate(
                         (object[] pms) => d.mi.Invoke(ProtProd_FHO5000.GetInstance(), pms) as List<byte>),
-                    d.analysisMIo != null && d.mode.ProtocolMode == ProtocolMode.One ?
+                    d.analysisMIo != null && d.mode.ProtocolMode == Protocol.ProtocolMode.Ask ?
                     new AnalysisDelegate(
                         (List<byte> data) =>
                         {

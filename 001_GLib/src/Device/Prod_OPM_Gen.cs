@@ -58,7 +58,7 @@ namespace GLib.Device
             {
                 // Throws if no protocol named "Identify" was registered, because First has no
                 // fallback.
-                return Protocols!.First(x => x.Name == "Identify").AnalysisResult(data);
+                return (bool)Protocols!.First(x => x.Name == "Identify").AnalysisResult(data);
             });
         }
 
@@ -83,7 +83,7 @@ namespace GLib.Device
             };
             this.SetIdentifyMethod(data =>
             {
-                return Protocols!.First(x => x.Name == "Identify").AnalysisResult(data);
+                return (bool)Protocols!.First(x => x.Name == "Identify").AnalysisResult(data);
             });
         }
         public override bool SetLinear(string wavelength, int level, double power, bool isLevelFirstPoint = false, bool isTotalFinalPoint = false)
@@ -297,6 +297,19 @@ namespace GLib.Device
             }
         }
 
+        public bool SetBTName(string param)
+        {
+            try
+            {
+                return this.InvokeProtocol("SetBTName", param);
+            }
+            catch (Exception ex)
+            {
+                CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(ex));
+                return false;
+            }
+        }
+
         public bool SetTime()
         {
             try
@@ -375,7 +388,7 @@ namespace GLib.Device
                                 d.mi.Name,
                                 d.mode.ProtocolMode,
                                 pms => d.mi.Invoke(ProtProd_OPM_Gen.GetInstance(), pms) as List<byte>,
-                                d.analysis != null && d.mode.ProtocolMode == ProtocolMode.Normal ? new AnalysisDelegate(data =>
+                                d.analysis != null && d.mode.ProtocolMode == Protocol.ProtocolMode.Ask ? new AnalysisDelegate(data =>
                                 {
                                     try
                                     {

@@ -54,16 +54,16 @@ namespace GLib.Device
             // portName throws ArgumentNullException from Regex, not this exception.
             if (!Regex.IsMatch(portName, pattern))
                 throw new ArgumentOutOfRangeException("串口名称异常");
-            GConnection = new SerialConnection(new SerialConnectParam(portName));
+            GConnection = new SerialConnection(new SerialConnectParam(portName, 9600, 0));
            
             // Identification parses replies with the protocol named "Identify"; First throws if no
             // such protocol was built.
-            SetIdentifyMethod(data => Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
+            SetIdentifyMethod(data => (bool)Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
         }
 
         public Prod_OPM_GenHex(GLib.IO.Connection connection) : base(connection)
         {
-            SetIdentifyMethod(data => Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
+            SetIdentifyMethod(data => (bool)Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
         }
 
         public override event EventHandler<CommExceptionEventArgs> CommExceptionEvent;
@@ -191,7 +191,7 @@ namespace GLib.Device
                           let timeout = to != null ? to.TimeoutSpan : 0L
                           select new Protocol(mi.Name, mode.ProtocolMode,
                           new OrderDelegate(pms => mi.Invoke(ProtProd_OPM_GenHex.GetInstance(), pms) as List<byte>),
-                          analysis != null && mode.ProtocolMode == ProtocolModeEnum.RawData
+                          analysis != null && mode.ProtocolMode == Protocol.ProtocolMode.Ask
                                                  ? new AnalysisDelegate(d =>
                                                  {
                                                      // A parser is attached only when an

@@ -72,7 +72,7 @@ namespace GLib.Device
 
       // The "Identify" protocol must come out of InitProtocols, otherwise First throws while the
       // object is being constructed.
-      SetIdentifyMethod(data => Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
+      SetIdentifyMethod(data => (bool)Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
     }
 
     protected override void InitProtocols()

@@ -91,6 +91,16 @@ namespace GLib.Device
 
         [Timeout(2000)]
         [ProtocolMode(Protocol.ProtocolMode.Ask)]
+        [Analysis(nameof(CheckOk))]
+        public virtual List<byte> SetBTName(string param)
+        {
+            if (param == null)
+                throw new ArgumentOutOfRangeException("蓝牙名格式不正确");
+            return Encoding.UTF8.GetBytes("set idn[B:" + param + "]\n").ToList();
+        }
+
+        [Timeout(2000)]
+        [ProtocolMode(Protocol.ProtocolMode.Ask)]
         [Analysis(nameof(GetProductName))]
         public virtual List<byte> GetProductName()
         {

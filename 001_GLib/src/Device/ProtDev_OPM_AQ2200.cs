@@ -1,5 +1,5 @@
 using GLib.IO;
-using Protocol;
+using static GLib.Device.Protocol;
 using System;
 using System.Collections.Generic;
 using System.Linq;

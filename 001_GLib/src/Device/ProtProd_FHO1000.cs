@@ -18,7 +18,7 @@ namespace GLib.Device
         /// Wavelengths in nanometres offered for power-meter use.
         /// </summary>
         public int[] OPMWavelengthArr { get; } = new int[] { 850, 1300, 1310, 1490, 1550, 1625, 1650 };
-        private ProtProd_FHO1000() { }
+        protected ProtProd_FHO1000() { }
         public static ProtProd_FHO1000 GetInstance()
         {
             return instance ?? (instance = new ProtProd_FHO1000());

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using GLib.IO;
-using GLib.Protocol;
+using static GLib.Device.Protocol;
 
 namespace GLib.Device
 {

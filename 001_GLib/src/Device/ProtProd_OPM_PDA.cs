@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using GLib.Protocol;
+using static GLib.Device.Protocol;
 
 namespace GLib.Device
 {

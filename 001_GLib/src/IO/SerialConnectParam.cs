@@ -92,6 +92,15 @@ namespace GLib.IO
             return PraseConnectParam<SerialConnectParam>(source);
         }
 
+        /// <summary>
+        /// Called by ConnectParamConverter; false when the text is not this type's.
+        /// </summary>
+        public static bool TryParse(string source, out SerialConnectParam result)
+        {
+            result = PraseConnectParam(source, out _) as SerialConnectParam;
+            return result != null;
+        }
+
         public static SerialConnectParam NewConnectParam => new SerialConnectParam("COM1", 9600, 0);
     }
 }

@@ -91,6 +91,15 @@ namespace GLib.IO
             return PraseConnectParam<TCPConnectParam>(source);
         }
 
+        /// <summary>
+        /// Called by ConnectParamConverter; false when the text is not this type's.
+        /// </summary>
+        public static bool TryParse(string source, out TCPConnectParam result)
+        {
+            result = PraseConnectParam(source, out _) as TCPConnectParam;
+            return result != null;
+        }
+
         public static TCPConnectParam NewConnectParam => new TCPConnectParam("1.1.1.1", 2500, 0);
     }
 }

@@ -33,7 +33,7 @@ namespace GLib.Device.Implementation
             };
             // First throws if no method named "Identify" was collected, so identification needs
             // that protocol.
-            SetIdentifyMethod((List<byte> data) => Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
+            SetIdentifyMethod((List<byte> data) => (bool)Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
         }
         public Prod_OPM_PON(Connection connection) : base(connection)
         {
@@ -48,7 +48,7 @@ namespace GLib.Device.Implementation
                 }
                 return false;
             };
-            SetIdentifyMethod((List<byte> data) => Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
+            SetIdentifyMethod((List<byte> data) => (bool)Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
         }
 
         public override event EventHandler<CommExceptionEventArgs> CommExceptionEvent;
@@ -89,6 +89,77 @@ namespace GLib.Device.Implementation
             }
         }
 
+        public override bool SetLinear(string wavelength, int level, double power, bool isLevelFirstPoint = false, bool isTotalFinalPoint = false)
+        {
+            try
+            {
+                // A level takes two calls: the first point enters set mode, the second leaves it,
+                // saving first when it is the final point of the whole calibration.
+                if (isLevelFirstPoint)
+                {
+                    InvokeProtocol("EnterSetMode");
+                }
+                InvokeProtocol("SetWavelength", wavelength, VerifyWavelength);
+                InvokeProtocol("SetLevel", level);
+                InvokeProtocol("SetLinearPoint", isLevelFirstPoint ? 1 : 2, power);
+                if (!isLevelFirstPoint)
+                {
+                    if (isTotalFinalPoint)
+                    {
+                        InvokeProtocol("CalSave");
+                    }
+                    InvokeProtocol("ExitSetMode");
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(ex));
+                return false;
+            }
+        }
+
+        public override bool SetRatio(string wavelength, double actuallyPower)
+        {
+            try
+            {
+                InvokeProtocol("SetWavelength", wavelength, VerifyWavelength);
+                InvokeProtocol(nameof(SetRatio), actuallyPower);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(ex));
+                return false;
+            }
+        }
+
+        public override bool WipeRatio()
+        {
+            try
+            {
+                return InvokeProtocol(nameof(WipeRatio));
+            }
+            catch (Exception ex)
+            {
+                CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(ex));
+                return false;
+            }
+        }
+
+        public override bool WipeEEPROM()
+        {
+            try
+            {
+                return InvokeProtocol(nameof(WipeEEPROM));
+            }
+            catch (Exception ex)
+            {
+                CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(ex));
+                return false;
+            }
+        }
+
         protected override void InitProtocols()
         {
             // Only public methods of ProtProd_OPM_PON that return List<byte>, carry ProtocolMode
@@ -111,7 +182,7 @@ namespace GLib.Device.Implementation
                     d.se.se.d.d.d.mi.Name,
                     d.se.se.d.d.d.mode.ProtocolMode,
                     pms => d.se.se.d.d.d.mi.Invoke(ProtProd_OPM_PON.GetInstance(), pms) as List<byte>,
-                    d.se.analysis != null && d.se.se.d.d.d.mode.ProtocolMode == ENProtocolMode.Receive ? data =>
+                    d.se.analysis != null && d.se.se.d.d.d.mode.ProtocolMode == Protocol.ProtocolMode.Ask ? data =>
                     {
                         // An analysis parser is attached only to Receive-mode methods whose
                         // Analysis attribute names a method taking List<byte>; a parser failure is

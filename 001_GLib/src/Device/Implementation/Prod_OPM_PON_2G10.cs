@@ -56,7 +56,7 @@ namespace GLib.Device.Implementation
             };
             // Identify must be registered after the connection is set, and it relies on
             // InitProtocols having produced a protocol named "Identify"; otherwise First throws.
-            SetIdentifyMethod(data => Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
+            SetIdentifyMethod(data => (bool)Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace GLib.Device.Implementation
                 }
                 return false;
             };
-            SetIdentifyMethod(data => Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
+            SetIdentifyMethod(data => (bool)Protocols.First(x => x.Name == "Identify").AnalysisResult(data));
         }
 
         /// <summary>
@@ -305,7 +305,7 @@ namespace GLib.Device.Implementation
                   // Command bytes come from the shared ProtProd_OPM_2G10Hex instance, with
                   // parameters passed straight through to reflection.
                   return d.d.d.d.d.d.mi.Invoke(ProtProd_OPM_2G10Hex.GetInstance(), pms) as List<byte>;
-              }, d.d.analysis != null && d.d.d.d.d.d.mode.ProtocolMode == ProtocolMode.Synchro ? new AnalysisDelegate((data) =>
+              }, d.d.analysis != null && d.d.d.d.d.d.mode.ProtocolMode == Protocol.ProtocolMode.Ask ? new AnalysisDelegate((data) =>
               {
                   try
                   {
