@@ -20,14 +20,29 @@ namespace GLib.Device
       return instance ?? (instance = new ProtProd_OPM_Gen());
     }
 
+    [ThreadStatic]
+    private static bool identifying;
+
     public override bool Identify(List<byte> data)
     {
       try
       {
         // A custom IdentifyMethod that returns true takes priority; if it returns false, the text
-        // pattern below is tried next.
-        if (IdentifyMethod != null && IdentifyMethod(data))
-          return true;
+        // pattern below is tried next. A check that comes back into this parser (the device's own
+        // does, through the Identify protocol) gets the text pattern alone.
+        if (IdentifyMethod != null && !identifying)
+        {
+          identifying = true;
+          try
+          {
+            if (IdentifyMethod(data))
+              return true;
+          }
+          finally
+          {
+            identifying = false;
+          }
+        }
 
         string ret = Encoding.UTF8.GetString(data.ToArray());
         // Expects a "Product Name:" line followed later by "SN: <value>" and a line break or

@@ -327,7 +327,7 @@ namespace GLib.Device
         {
             try
             {
-                return this.InvokeProtocol("SetAutoPowerOff");
+                return this.InvokeProtocol("SetAutoPowerOff", true);
             }
             catch (Exception ex)
             {
