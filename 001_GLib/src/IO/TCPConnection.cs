@@ -69,8 +69,7 @@ namespace GLib.IO
         {
             CheckConnectTimer.AutoReset = false;
             CheckConnectTimer.Stop();
-            // Thread.Abort throws PlatformNotSupportedException on .NET Core and later runtimes.
-            listenSocketThread.Abort();
+            // Closing the socket ends the receive thread.
             socket.Close();
             ConnectEvent?.Invoke(this, new ConnectEventArgs(false));
         }
