@@ -16,6 +16,12 @@ namespace GLib.Device
 
         public override event EventHandler<CommExceptionEventArgs> CommExceptionEvent;
 
+        /// <summary>
+        /// Accepts the wavelengths of the protocol class's OPMWavelengthArr.
+        /// </summary>
+        private readonly Func<string, bool> verifyWavelength = wavelength =>
+            int.TryParse(wavelength, out int value) && ProtProd_FHO1000.GetInstance().OPMWavelengthArr.Contains(value);
+
         protected override void InitProtocols()
         {
             Protocols = new List<Protocol>();
@@ -57,19 +63,20 @@ namespace GLib.Device
         {
             try
             {
-                InvokeProtocol("CalStart", null);
+                InvokeProtocol("EnterSetMode", null);
                 // Waits one second after entering calibration before sending the wavelength;
-                // SetWavelength and SetRatio are meant to run only between CalStart and CalStop.
+                // SetWavelength and SetRatio are meant to run only between EnterSetMode and
+                // ExitSetMode.
                 Task.Delay(1000).Wait();
-                InvokeProtocol("SetWavelength", wavelength);
+                InvokeProtocol("SetWavelength", wavelength, verifyWavelength);
                 InvokeProtocol("SetRatio", power);
-                InvokeProtocol("CalStop", null);
+                InvokeProtocol("ExitSetMode", null);
                 return true;
 
             }
             catch(Exception e)
             {
-                // A failure at any step skips CalStop, so the meter may be left in calibration
+                // A failure at any step skips ExitSetMode, so the meter may be left in calibration
                 // mode; the caller only sees false and the event.
                 CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(e));
 
@@ -84,7 +91,7 @@ namespace GLib.Device
         {
             try
             {
-                double? temp = InvokeProtocol("GetPower", wavelength);
+                double? temp = InvokeProtocol("GetPower", wavelength, verifyWavelength);
                 return temp;
             }
             catch (Exception e)

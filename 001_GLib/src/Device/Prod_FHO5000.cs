@@ -24,6 +24,12 @@ namespace GLib.Device
         public override event EventHandler<CommExceptionEventArgs> CommExceptionEvent;
 
         /// <summary>
+        /// Accepts the wavelengths of the protocol class's OPMWavelengthArr.
+        /// </summary>
+        private readonly Func<string, bool> verifyWavelength = wavelength =>
+            int.TryParse(wavelength, out int value) && ProtProd_FHO5000.GetInstance().OPMWavelengthArr.Contains(value);
+
+        /// <summary>
         /// 构造协议列表
         /// </summary>
         protected override void InitProtocols()
@@ -104,14 +110,14 @@ namespace GLib.Device
         {
             try
             {
-                // If any step throws, the later steps, including CalStop, are not sent. The caller
+                // If any step throws, the later steps, including ExitSetMode, are not sent. The caller
                 // then only sees false.
-                InvokeProtocol("CalStart", null);
-                // This waits one second after CalStart before the wavelength and ratio are sent.
+                InvokeProtocol("EnterSetMode", null);
+                // This waits one second after EnterSetMode before the wavelength and ratio are sent.
                 Task.Delay(1000).Wait();
-                InvokeProtocol("SetWavelength", wavelength);
+                InvokeProtocol("SetWavelength", wavelength, verifyWavelength);
                 InvokeProtocol("SetRatio", power);
-                InvokeProtocol("CalStop", null);
+                InvokeProtocol("ExitSetMode", null);
                 return true;
             }
             catch (Exception e)
@@ -133,7 +139,7 @@ namespace GLib.Device
         {
             try
             {
-                return InvokeProtocol("GetPower", wavelength);
+                return InvokeProtocol("GetPower", wavelength, verifyWavelength);
             }
             catch (Exception e)
             {

@@ -38,15 +38,27 @@ namespace GLib.Device
             return Encoding.UTF8.GetBytes("*IDN?\n").ToList();
         }
 
+        [ThreadStatic]
+        private static bool identifying;
+
         public bool Identify(List<byte> data)
         {
             try
             {
                 // When a custom check is set, the built-in regex is not tried, even if the custom
-                // check returns false.
-                if (IdentifyMethod != null)
+                // check returns false. A check that comes back into this parser (the device's own
+                // does, through the Identify protocol) gets the regex alone.
+                if (IdentifyMethod != null && !identifying)
                 {
-                    if(IdentifyMethod(data))return true;
+                    identifying = true;
+                    try
+                    {
+                        if(IdentifyMethod(data))return true;
+                    }
+                    finally
+                    {
+                        identifying = false;
+                    }
                 }
                 else
                 {

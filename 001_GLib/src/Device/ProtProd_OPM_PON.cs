@@ -61,7 +61,7 @@ namespace GLib.Device
         }
 
         [ProtocolMode(ProtocolMode.Ask)]
-        [Analysis("CheckOK")]
+        [Analysis("CheckOk")]
         [Timeout(2000)]
         public override List<byte> SetWavelength(string wavelength, Func<string, bool> verify)
         {
@@ -122,7 +122,7 @@ namespace GLib.Device
         }
 
         [ProtocolMode(ProtocolMode.Ask)]
-        [Analysis("CheckOK")]
+        [Analysis("CheckOk")]
         [Timeout(2000)]
         public virtual List<byte> SetIso(string isolation)
         {
