@@ -11,10 +11,8 @@ using Record = Meter_Data_Manager.ViewModel.Record;
 /// <summary>
 /// Prod_OPM_Gen on a SerialConnection, made as Meter Data Manager makes it, against a fake meter.
 /// </summary>
-public class SerialMeterTests : IDisposable
+public class SerialMeterTests : DeviceTests
 {
-    private const string Idn = "Product Name:OPM-X1\r\nSN:A123456\r\nBT Name:OPM_BT\r\nBT MAC:00:11:22:33:44:55\r\n";
-
     private static readonly string[][] History =
     {
         new[] { "1310nm", "-12.34", "-3.20", "2", "0" },
@@ -22,9 +20,6 @@ public class SerialMeterTests : IDisposable
         new[] { "850nm", "-1.50", "-10.00", "1", "1000" },
     };
 
-    private readonly List<FakeSerialDevice> fakes = new();
-    private readonly List<Prod_OPM_Gen> meters = new();
-    private readonly List<Exception> errors = new();
     private readonly List<bool> connectEvents = new();
     private string wavelength = "1310";
 
@@ -57,28 +52,11 @@ public class SerialMeterTests : IDisposable
             : "error\r\n";
     }
 
-    private FakeSerialDevice Fake(Func<string, string> answer)
-    {
-        var fake = new FakeSerialDevice(answer);
-        fakes.Add(fake);
-        return fake;
-    }
-
     private Prod_OPM_Gen Connect()
     {
-        var meter = new Prod_OPM_Gen(new SerialConnection(new SerialConnectParam(FakeSerialDevice.PortName, 9600, 0)));
-        meters.Add(meter);
-        meter.WAVEDELAY = 10;
-        meter.CommExceptionEvent += (s, e) => errors.Add(e.Exception);
+        var meter = new Prod_OPM_Gen(Serial()) { WAVEDELAY = 10 };
         meter.ConnectEvent += (s, e) => connectEvents.Add(e.IsConnect);
-        meter.Connect();
-        return meter;
-    }
-
-    public void Dispose()
-    {
-        meters.ForEach(m => m.DisConnect());
-        fakes.ForEach(f => f.Dispose());
+        return Open(meter);
     }
 
     [Fact]
@@ -87,11 +65,10 @@ public class SerialMeterTests : IDisposable
         var fake = Fake(Meter);
         int identified = 0;
         var meter = new Prod_OPM_Gen(new SerialConnection(new SerialConnectParam(FakeSerialDevice.PortName, 9600, 0)));
-        meters.Add(meter);
         meter.ConnectEvent += (s, e) => connectEvents.Add(e.IsConnect);
         meter.IdentifyEvent += (s, e) => identified++;
 
-        Assert.True(meter.Connect());
+        Open(meter);
 
         Assert.Equal(1, identified);
         Assert.True(meter.IsIdentity());
