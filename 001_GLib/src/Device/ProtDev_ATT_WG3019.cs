@@ -55,9 +55,11 @@ namespace GLib.Device
 
         /// <summary>
         /// Sending mode with an empty frame: this model has one wavelength, so nothing is sent to
-        /// the device.
+        /// the device. A zero timeout sends it once, instead of the inherited one that would resend
+        /// it on every tick.
         /// </summary>
         [ProtocolMode(Protocol.ProtocolMode.Send)]
+        [Timeout(0)]
         override public List<byte> SetWavelength(int param)
         {
             return new List<byte>();
