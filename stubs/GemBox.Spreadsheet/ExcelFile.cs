@@ -23,8 +23,8 @@ namespace GemBox.Spreadsheet
         // A4 in points (1/72 inch).
         private const double PageWidth = 595, PageHeight = 842, Margin = 40, ColumnWidth = 86, LineHeight = 16, FontSize = 9;
 
-        private readonly List<string[]> rows = new();
-        private readonly List<int> sheetStarts = new();
+        // Each sheet's rows, each row its cells' text.
+        private readonly List<List<string[]>> sheets = new();
 
         public static ExcelFile Load(string path)
         {
@@ -35,12 +35,13 @@ namespace GemBox.Spreadsheet
             for (int s = 0; s < workbook.NumberOfSheets; s++)
             {
                 ISheet sheet = workbook.GetSheetAt(s);
-                file.sheetStarts.Add(file.rows.Count);
+                var rows = new List<string[]>();
+                file.sheets.Add(rows);
                 for (int r = 0; r <= sheet.LastRowNum; r++)
                 {
                     IRow row = sheet.GetRow(r);
                     int cells = row == null ? 0 : Math.Max(0, (int)row.LastCellNum);
-                    file.rows.Add(Enumerable.Range(0, cells).Select(c => formatter.FormatCellValue(row!.GetCell(c))).ToArray());
+                    rows.Add(Enumerable.Range(0, cells).Select(c => formatter.FormatCellValue(row!.GetCell(c))).ToArray());
                 }
             }
             return file;
@@ -100,16 +101,15 @@ namespace GemBox.Spreadsheet
         private IEnumerable<List<string[]>> Pages()
         {
             int perPage = (int)((PageHeight - 2 * Margin) / LineHeight);
-            for (int s = 0; s < sheetStarts.Count; s++)
+            foreach (var rows in sheets)
             {
-                int end = s + 1 < sheetStarts.Count ? sheetStarts[s + 1] : rows.Count;
-                int start = sheetStarts[s];
+                int start = 0;
                 do
                 {
-                    yield return rows.GetRange(start, Math.Min(perPage, end - start));
+                    yield return rows.GetRange(start, Math.Min(perPage, rows.Count - start));
                     start += perPage;
                 }
-                while (start < end);
+                while (start < rows.Count);
             }
         }
     }
