@@ -64,7 +64,7 @@ public class SerialMeterTests : DeviceTests
     {
         var fake = Fake(Meter);
         int identified = 0;
-        var meter = new Prod_OPM_Gen(new SerialConnection(new SerialConnectParam(FakeSerialDevice.PortName, 9600, 0)));
+        var meter = new Prod_OPM_Gen(Serial());
         meter.ConnectEvent += (s, e) => connectEvents.Add(e.IsConnect);
         meter.IdentifyEvent += (s, e) => identified++;
 
