@@ -41,6 +41,7 @@ public class AttenuatorSwitchTests : DeviceTests
         Assert.True(att.SetAttDevice(850, 12.3));
         Assert.True(att.SetAttDevice(1550, 5.5));
         Assert.Equal(5.5, att.GetAttValue());
+        Assert.Equal(850, att.GetWavelength());
 
         Assert.Equal(new[] { "AA3000000000", "AA0201000123", "AA0201000055" }, fake.Requests.Select(Hex));
         Assert.Empty(errors);
@@ -104,13 +105,16 @@ public class AttenuatorSwitchTests : DeviceTests
         var fake = Fake((string request) => request.StartsWith("<AD01_S_0") ? "<AD01_OK>" : "<AD01_ERR>");
         var os = Open(new DevOS_JW8402(Serial()));
 
+        // Connect's identify command has put the switch on channel 1.
+        Assert.True(os.SetChannel(0));
+        Assert.Equal(0, os.GetChannel());
         Assert.True(os.SetChannel(4));
         Assert.True(os.SetChannel(4));
         Assert.Equal(4, os.GetChannel());
 
-        Assert.Equal(new[] { "<AD01_S_01>", "<AD01_S_04>" }, fake.Texts);
+        Assert.Equal(new[] { "<AD01_S_01>", "<AD01_S_00>", "<AD01_S_04>" }, fake.Texts);
         Assert.Throws<ArgumentOutOfRangeException>(() => os.SetChannel(9));
-        Assert.Equal(2, fake.Requests.Count);
+        Assert.Equal(3, fake.Requests.Count);
         Assert.Empty(errors);
     }
 }

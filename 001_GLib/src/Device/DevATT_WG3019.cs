@@ -7,8 +7,8 @@ using System.Reflection;
 namespace GLib.Device
 {
     /// <summary>
-    /// Only the command table is swapped for the WG3019 one; all other behaviour is inherited from
-    /// DevATT_WG3020.
+    /// The command table and the wavelength table are swapped for the WG3019 ones; all other
+    /// behaviour is inherited from DevATT_WG3020.
     /// </summary>
     public class DevATT_WG3019 : DevATT_WG3020
     {
@@ -54,6 +54,11 @@ namespace GLib.Device
             Protocols = myProtocols.ToList();
 
 
+        }
+
+        protected override int GetAttWavelength(int wavelength)
+        {
+            return ProtDev_ATT_WG3019.GetInstance().WavelengthArr.OrderBy(x => Math.Abs(wavelength - x)).First();
         }
     }
 }

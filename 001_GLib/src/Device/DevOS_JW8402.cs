@@ -64,8 +64,7 @@ namespace GLib.Device
             try
             {
                 // The command is skipped when the cached channel already matches, so the cache
-                // must follow the device; it starts at 0, so a first request for channel 0 sends
-                // nothing.
+                // must follow the device; it starts unknown (-1), so a first request always sends.
                 if (currentChannel != channel)
                 {
                     if (InvokeProtocol("SetChannel", new object[] { channel }))
@@ -96,7 +95,7 @@ namespace GLib.Device
         /// <summary>
         /// 现在通道
         /// </summary>
-        protected int currentChannel { get; set; }
+        protected int currentChannel { get; set; } = -1;
 
         /// <summary>
         /// 检查OS参数

@@ -114,7 +114,7 @@ namespace GLib.Device
         #endregion
 
         #region Property
-        protected int currentChannel { get; set;}
+        protected int currentChannel { get; set;} = -1;
         #endregion Property
 
         #region 函数体
