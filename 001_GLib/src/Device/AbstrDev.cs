@@ -48,6 +48,8 @@ namespace GLib.Device
 
         protected bool isRunning;
 
+        private readonly object invokeLock = new object();
+
         protected Func<List<byte>, bool> IdentifyMethod;
 
         protected AbstrDev(Connection connection)
@@ -58,8 +60,8 @@ namespace GLib.Device
             this.InitProtocols();
             this.SetIdentifyMethod();
             this.intervalTimer = new System.Timers.Timer();
-            // One-shot by default; the Send and Accept modes switch it to AutoReset and never
-            // switch it back, so later Ask calls also tick repeatedly.
+            // One-shot for Ask; the Send and Accept modes switch it to AutoReset and stop it when
+            // they end.
             this.intervalTimer.AutoReset = false;
             this.intervalTimer.Elapsed += this.TimerElapsed;
             this.receivedBytes = new List<byte>();
@@ -109,13 +111,16 @@ namespace GLib.Device
         }
 
         /// <summary>
-        /// Only takes effect while a call is waiting; a Cancel with nothing running is dropped
-        /// rather than cancelling the next call.
+        /// Only takes effect while a call is running, and wakes its wait; a Cancel with nothing
+        /// running is dropped rather than cancelling the next call.
         /// </summary>
         public void Cancel()
         {
             if (this.isRunning)
+            {
                 this.isCancel = true;
+                this.CommEvent.Set();
+            }
         }
 
         public bool IsConnect()
@@ -151,27 +156,34 @@ namespace GLib.Device
                 throw new BreakConnectException("未连接");
 
             // Polls every 50 ms until the previous call finishes; there is no upper bound on this
-            // wait.
-            while (this.isRunning)
-                Thread.Sleep(50);
-
-            // Every protocol except Identify requires a verified model; the first call triggers
-            // Identify through this same method, which does not recurse because of the name check.
-            if (protocol.Name != "Identify" && !this.IsIdentify)
+            // wait. The lock makes the wait and the claim of isRunning one step for other threads;
+            // the nested Identify call below re-enters it on this thread.
+            lock (this.invokeLock)
             {
-                try
+                while (this.isRunning)
+                    Thread.Sleep(50);
+
+                // Every protocol except Identify requires a verified model; the first call triggers
+                // Identify through this same method, which does not recurse because of the name check.
+                if (protocol.Name != "Identify" && !this.IsIdentify)
                 {
-                    this.IsIdentify = (bool)this.InvokeProtocol("Identify", this.IdentifyMethod);
+                    try
+                    {
+                        this.IsIdentify = (bool)this.InvokeProtocol("Identify", this.IdentifyMethod);
+                    }
+                    catch (Exception e)
+                    {
+                        throw new UnIdentifyException("连接的设备无法验证型号:" + e.Message);
+                    }
                 }
-                catch (Exception e)
-                {
-                    throw new UnIdentifyException("连接的设备无法验证型号:" + e.Message);
-                }
+
+                this.isRunning = true;
             }
 
             // Bytes left from earlier traffic are discarded so only replies to this request are
             // analysed.
-            this.receivedBytes.Clear();
+            lock (this.receivedBytes)
+                this.receivedBytes.Clear();
 
             switch (protocol.Mode)
             {
@@ -199,6 +211,7 @@ namespace GLib.Device
                         // Timespan is used directly as milliseconds; the Timer rejects an interval
                         // of 0 with ArgumentException.
                         this.intervalTimer.Interval = protocol.Timespan;
+                        this.intervalTimer.AutoReset = false;
 
                         this.intervalTimer.Start();
 
@@ -216,6 +229,7 @@ namespace GLib.Device
                             }
                             else if(this.isCancel)
                             {
+                                this.intervalTimer.Stop();
                                 this.isCancel = false;
                                 this.isRunning = false;
 
@@ -233,12 +247,13 @@ namespace GLib.Device
 
                                 // A copy of the buffer is analysed so bytes arriving meanwhile do
                                 // not modify the list being parsed.
-                                var tsk = Task.Run(() => protocol.AnalysisResult(new List<byte>(this.receivedBytes)));
+                                var received = this.CopyReceivedBytes();
+                                var tsk = Task.Run(() => protocol.AnalysisResult(received));
 
                                 tsk.Wait();
 
-                                // Close disposes the timer, so later calls rely on Interval/Start
-                                // working on it afterwards.
+                                // Close stops the timer; the next call's Interval and Start run it
+                                // again.
                                 this.intervalTimer.Close();
 
                                 Thread.Sleep(100);
@@ -254,6 +269,9 @@ namespace GLib.Device
                                 // matching; keep waiting for more bytes until timeout.
                                 if (aggreEx.InnerException is AnalysisException)
                                     continue;
+
+                                this.intervalTimer.Stop();
+                                this.isRunning = false;
 
                                 throw aggreEx.InnerException;
                             }
@@ -279,11 +297,17 @@ namespace GLib.Device
 
                             try
                             {
-                                protocol.AnalysisResult(new List<byte>(this.receivedBytes));
+                                protocol.AnalysisResult(this.CopyReceivedBytes());
                             }
                             catch(AnalysisException)
                             {
                                 continue;
+                            }
+                            catch
+                            {
+                                this.isRunning = false;
+
+                                throw;
                             }
                             break;
                         }
@@ -308,11 +332,13 @@ namespace GLib.Device
                         }
                     }
                 // With a nonzero Timespan the command is resent on every timer tick until
-                // cancelled; this loop exits only by exception.
+                // cancelled; this loop exits only by exception. isRunning stays set while it runs,
+                // so Cancel reaches it.
                 case Protocol.ProtocolMode.Send:
                     {
                         if(protocol.Timespan != 0)
                         {
+                            this.isRunning = true;
                             this.isElapsed = false;
                             this.intervalTimer.Interval = protocol.Timespan;
                             this.intervalTimer.AutoReset = true;
@@ -324,6 +350,7 @@ namespace GLib.Device
 
                                 if(this.isCancel)
                                 {
+                                    this.intervalTimer.Stop();
                                     this.isCancel = false;
                                     this.isRunning = false;
 
@@ -336,10 +363,10 @@ namespace GLib.Device
                                     {
                                         this.isRunning = true;
                                         this.gConnection.Write(protocol.Order(pms));
-                                        this.isRunning = false;
                                     }
                                     catch(Exception ex)
                                     {
+                                        this.intervalTimer.Stop();
                                         this.isRunning = false;
 
                                         throw ex;
@@ -383,12 +410,14 @@ namespace GLib.Device
 
                             if (this.isElapsed)
                             {
+                                this.intervalTimer.Stop();
                                 this.isRunning = false;
 
                                 throw new TimeoutException($"超时：{protocol.Timespan}ms内未返回符合协议的消息");
                             }
                             else if (this.isCancel)
                             {
+                                this.intervalTimer.Stop();
                                 this.isCancel = false;
                                 this.isRunning = false;
 
@@ -397,8 +426,9 @@ namespace GLib.Device
 
                             try
                             {
-                                var tsk = protocol.AnalysisResult(new List<byte>(this.receivedBytes));
+                                var tsk = protocol.AnalysisResult(this.CopyReceivedBytes());
 
+                                this.intervalTimer.Stop();
                                 this.isRunning = false;
 
                                 return tsk;
@@ -423,9 +453,16 @@ namespace GLib.Device
         /// </summary>
         private void OnMessageArrived(object sender, MessageArrivedEventArgs e)
         {
-            this.receivedBytes.AddRange(e.Buff);
+            lock (this.receivedBytes)
+                this.receivedBytes.AddRange(e.Buff);
 
             this.CommEvent.Set();
+        }
+
+        private List<byte> CopyReceivedBytes()
+        {
+            lock (this.receivedBytes)
+                return new List<byte>(this.receivedBytes);
         }
 
         /// <summary>
@@ -465,8 +502,7 @@ namespace GLib.Device
 
                 this.IsIdentify = false;
 
-                // Wakes nothing by itself; a pending wait only sees the cancel after the next
-                // CommEvent signal.
+                // Wakes a pending wait, which then ends as cancelled.
                 this.Cancel();
             }
         }
@@ -496,9 +532,8 @@ namespace GLib.Device
 
         public override int GetHashCode()
         {
-            // Hash is per instance, so equal devices can hash differently and do not group
-            // correctly in hashed collections.
-            return base.GetHashCode();
+            // Follows Equals: devices on equal connections hash alike.
+            return this.GConnection?.GetHashCode() ?? 0;
         }
     }
 }
