@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using GLib.IO;
 using Xunit;
@@ -21,6 +22,9 @@ public class ConnectParamTests
         Assert.Equal(typeof(TCPConnectParam), tcpType);
         Assert.Equal(serial, ConnectParam.PraseConnectParam(serial.ToStringEx(), out Type serialType));
         Assert.Equal(typeof(SerialConnectParam), serialType);
+
+        // Links on equal settings are one key.
+        Assert.Single(new HashSet<Connection> { new SerialConnection(serial), new SerialConnection(SerialConnectParam.Parse(serial.ToStringEx())) });
     }
 
     [Fact]
@@ -39,6 +43,7 @@ public class ConnectParamTests
     public void ConverterTurnsSettingsToAndFromText()
     {
         var converter = TypeDescriptor.GetConverter(typeof(SerialConnectParam));
+        Assert.True(converter.CanConvertFrom(typeof(string)));
         var serial = new SerialConnectParam("COM3", 9600, 0);
         var text = (string)converter.ConvertTo(serial, typeof(string));
         Assert.Equal(serial.ToStringEx(), text);

@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using GLib.Device;
 using GLib.IO;
 using GLib.Util;
@@ -79,6 +80,25 @@ public class TcpLinkTests
     }
 
     [Fact]
+    public void TcpConnectionReportsALostLinkOnce()
+    {
+        var instrument = new TcpListener(IPAddress.Loopback, 0);
+        instrument.Start();
+        var connection = new TCPConnection(new TCPConnectParam("127.0.0.1", ((IPEndPoint)instrument.LocalEndpoint).Port));
+        var (_, connects) = Watch(connection);
+
+        Assert.True(connection.Connect());
+        Assert.True(Take(connects));
+        // The instrument drops the link with a reset, so the next probe fails.
+        using (var peer = instrument.AcceptTcpClient())
+            peer.Client.LingerState = new LingerOption(true, 0);
+        Assert.False(Take(connects));
+        Assert.False(connects.TryTake(out _, TimeSpan.FromSeconds(2.5)));
+        connection.DisConnect();
+        instrument.Stop();
+    }
+
+    [Fact]
     public void TcpServerAcceptsAPeerAndDeliversWholeLines()
     {
         int port = FreePort();
@@ -108,6 +128,28 @@ public class TcpLinkTests
         server.DisConnect();
         Assert.False(Take(connects));
         Assert.True(Ended(second.GetStream()));
+        server.Destruct();
+    }
+
+    [Fact]
+    public void TcpServerKeepsALinkWhoseDataWaitsToBeRead()
+    {
+        int port = FreePort();
+        var server = new TCPSeverConnection(new TCPConnectParam("127.0.0.1", port));
+        var connects = new BlockingCollection<bool>();
+        server.ConnectEvent += (s, e) => connects.Add(e.IsConnect);
+        // A slow reader: the next line stays unread while the first is handled.
+        server.MessageArrivedEvent += (s, e) => Thread.Sleep(2500);
+
+        Assert.True(server.Connect());
+        using var peer = new TcpClient("127.0.0.1", port);
+        Assert.True(Take(connects));
+        peer.GetStream().Write(Encoding.UTF8.GetBytes("a\n"));
+        Thread.Sleep(100);
+        peer.GetStream().Write(Encoding.UTF8.GetBytes("b\n"));
+        Assert.False(connects.TryTake(out _, TimeSpan.FromSeconds(2.5)));
+        server.DisConnect();
+        server.Destruct();
     }
 
     [Fact]

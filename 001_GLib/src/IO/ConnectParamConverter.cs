@@ -10,12 +10,11 @@ namespace GLib.IO
     /// </summary>
     public class ConnectParamConverter<T> : TypeConverter where T : ConnectParam
     {
-        //是否可以从T转换
+        //是否可以从字符串转换
         public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
         {
-            // This tests for T itself, not string, so reading from text goes to the base converter
-            // unless the caller calls ConvertFrom directly.
-            if (sourceType == typeof(T))
+            // Text is what ConvertFrom parses.
+            if (sourceType == typeof(string))
             {
                 return true;
             }

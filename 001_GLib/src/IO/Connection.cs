@@ -60,12 +60,11 @@ namespace GLib.IO
         }
 
         /// <summary>
-        /// The hash is by reference while Equals is by value, so equal connections can fall in
-        /// different buckets of a hash set.
+        /// The hash follows Equals: equal parameters give equal hashes.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return GetConnectParam?.GetHashCode() ?? 0;
         }
     }
 }

@@ -51,7 +51,7 @@ namespace GLib.IO
             get => ipAdress;
             private set
             {
-                string regex = @"((2(5[0-5]|[0-4]\d))|[0-1]?\d{1,2})(\.((2(5[0-5]|[0-4]\d))|[0-1]?\d{1,2})){3}";
+                string regex = @"^((2(5[0-5]|[0-4]\d))|[0-1]?\d{1,2})(\.((2(5[0-5]|[0-4]\d))|[0-1]?\d{1,2})){3}$";
                 //detect iP
                 if (value != null && Regex.IsMatch(value, regex))
                 {

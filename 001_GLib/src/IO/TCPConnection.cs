@@ -31,6 +31,8 @@ namespace GLib.IO
                 IPAddress iPAddress = IPAddress.Parse(connectParam.GetParam<string>("IPAdress"));
                 point = new IPEndPoint(iPAddress, connectParam.GetParam<int>("Port"));
 
+                // A timer left from an earlier Init is stopped and released first.
+                CheckConnectTimer?.Dispose();
                 CheckConnectTimer = new System.Timers.Timer(1000);
                 CheckConnectTimer.Elapsed += CheckConnect;
             }
@@ -102,6 +104,8 @@ namespace GLib.IO
                     return;
                 }
 
+                // The link is reported lost once, not on every tick.
+                CheckConnectTimer.Stop();
                 ConnectEvent?.Invoke(this, new ConnectEventArgs(false));
             }
         }
@@ -111,6 +115,9 @@ namespace GLib.IO
             try
             {
                 StringBuilder builder = new StringBuilder();
+                // One decoder for the link keeps a multi-byte UTF-8 character split across two
+                // reads whole.
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 while (true)
                 {
                     byte[] buff = new byte[1024];
@@ -120,9 +127,8 @@ namespace GLib.IO
                     {
                         break;
                     }
-                    // Each chunk is decoded alone, so a multi-byte UTF-8 character split across
-                    // two reads is damaged.
-                    _ = builder.Append(Encoding.UTF8.GetString(buff, 0, n));
+                    char[] chars = new char[n];
+                    _ = builder.Append(chars, 0, decoder.GetChars(buff, 0, n, chars, 0));
                     string s = builder.ToString();
 
                     // Everything up to and including the last "\r" is sent as one message; the

@@ -91,11 +91,13 @@ namespace GLib.IO
         }
 
         /// <summary>
-        /// Unhooks the timer handler; after this the link is no longer watched.
+        /// Unhooks the timer handler and closes the listening socket; after this the link is no
+        /// longer watched and the port is free.
         /// </summary>
         public void Destruct()
         {
             CheckConnectTimer.Elapsed -= CheckConnect;
+            listenSocket.Close();
         }
 
         public override void Write(List<byte> data)
@@ -135,9 +137,9 @@ namespace GLib.IO
 
                 try
                 {
-                    // Readable with no pending data means the peer closed, so any readable state
-                    // is taken as a lost link.
-                    if (socket.Poll(1000, SelectMode.SelectRead))
+                    // Readable with no pending data means the peer closed; data not yet read is no
+                    // lost link.
+                    if (socket.Poll(1000, SelectMode.SelectRead) && socket.Available == 0)
                     {
                         CheckConnectTimer.Enabled = false;
                         CheckConnectTimer.AutoReset = false;
@@ -165,6 +167,9 @@ namespace GLib.IO
             try
             {
                 StringBuilder builder = new StringBuilder();
+                // One decoder for the link keeps a multi-byte UTF-8 character split across two
+                // reads whole.
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 while (true)
                 {
                     byte[] buff = new byte[1024];
@@ -173,7 +178,8 @@ namespace GLib.IO
                     {
                         break;
                     }
-                    _ = builder.Append(Encoding.UTF8.GetString(buff, 0, n));
+                    char[] chars = new char[n];
+                    _ = builder.Append(chars, 0, decoder.GetChars(buff, 0, n, chars, 0));
                     // "\r" and "\0" are removed from the whole buffer on every read, not only from
                     // new data.
                     _ = builder.Replace("\r", "").Replace("\0", "");
