@@ -66,7 +66,9 @@ public class AttenuatorSwitchTests : DeviceTests
         Assert.Equal(1310, att.GetWavelength());
 
         Assert.False(att.SetAttDevice(1550, 60.5));
-        Assert.Equal(new[] { "54455354", "534554321250", "534554340700" }, fake.Requests.Select(Hex));
+        acknowledge = true;
+        Assert.True(InGerman(() => att.SetAttDevice(1550, 7.25)));
+        Assert.Equal(new[] { "54455354", "534554321250", "534554340700", "534554340725" }, fake.Requests.Select(Hex));
         Assert.Empty(errors);
     }
 

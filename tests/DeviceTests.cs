@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using GLib.Device;
 using GLib.IO;
 
@@ -33,6 +34,21 @@ public abstract class DeviceTests : IDisposable
         device.CommExceptionEvent += (s, e) => errors.Add(e.Exception);
         device.Connect();
         return device;
+    }
+
+    /// <summary>Runs a step under a culture that writes decimals with a comma.</summary>
+    protected static T InGerman<T>(Func<T> step)
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            return step();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     public void Dispose()

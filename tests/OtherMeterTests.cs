@@ -31,9 +31,6 @@ public class OtherMeterTests : DeviceTests
             var reply = (byte[])request.Clone();
             if (request[1] == 0x01)
                 BitConverter.GetBytes(0.001f).CopyTo(reply, 5);
-            // The set-mode parser takes a reply only with byte 3 = 1, for leaving set mode too.
-            if (request[1] == 0x03 && request[2] == 0x01)
-                reply[3] = 0x01;
             return reply;
         });
         var meter = Open(new Prod_OPM_GenHex(Serial()) { WAVEDELAY = 10 });
@@ -101,7 +98,7 @@ public class OtherMeterTests : DeviceTests
         var meter = Open(new Prod_OPM_PON(Serial()));
 
         Assert.True(meter.IsIdentity());
-        Assert.Equal(-12.34, meter.GetPower("1310"));
+        Assert.Equal(-12.34, InGerman(() => meter.GetPower("1310")));
         Assert.Equal(5, meter.GetHistoryCount());
         Assert.True(meter.SetLinear("1550", 3, -10, isLevelFirstPoint: true));
         Assert.True(meter.SetLinear("1550", 3, -30, isTotalFinalPoint: true));
@@ -122,6 +119,11 @@ public class OtherMeterTests : DeviceTests
         Assert.Null(meter.GetPower("850"));
         Assert.Equal(2, errors.Count);
         Assert.Equal(16, fake.Requests.Count);
+
+        // Thresholds travel with dots whatever the culture.
+        var protocol = ProtProd_OPM_PON.GetInstance();
+        Assert.Equal("set threshold[0] 1310[-10.50,-20.25,-30.00]\n", InGerman(() => Encoding.UTF8.GetString(protocol.SetThreshold(1, "1310", w => true, -10.5f, -20.25f, -30f).ToArray())));
+        Assert.Equal(new[] { -10.5f, -20.25f, -30f }, InGerman(() => protocol.GetThreshold(new List<byte>(Encoding.UTF8.GetBytes("-10.50,-20.25,-30.00\r\n")))));
     }
 
     [Fact]
@@ -202,7 +204,7 @@ public class OtherMeterTests : DeviceTests
         var fake = Fake(Fho);
         var meter = Open(new Prod_FHO1000(Serial()));
 
-        Assert.Equal(-12.34, meter.GetPower("1310"));
+        Assert.Equal(-12.34, InGerman(() => meter.GetPower("1310")));
         Assert.True(meter.SetRatio("1550", -7.3));
         Assert.Empty(errors);
         Assert.Equal(FhoRequests, fake.Texts);
@@ -210,6 +212,11 @@ public class OtherMeterTests : DeviceTests
         Assert.Null(meter.GetPower("1551"));
         Assert.Single(errors);
         Assert.Equal(6, fake.Requests.Count);
+
+        // A long calibration passes only when it ends in [ok].
+        var protocol = ProtProd_FHO1000.GetInstance();
+        Assert.True(protocol.GetLongTermSet(new List<byte>(Encoding.UTF8.GetBytes("rcv ok\r\ncal ref [ok] done\r\n"))));
+        Assert.False(protocol.GetLongTermSet(new List<byte>(Encoding.UTF8.GetBytes("rcv ok\r\ncal ref [err] failed\r\n"))));
     }
 
     [Fact]
@@ -278,8 +285,9 @@ public class OtherMeterTests : DeviceTests
 
         Assert.Null(meter.GetPower("1550", 3));
         Assert.Null(meter.GetPower("1800", 1));
+        Assert.Null(meter.GetPower("abc", 1));
         Assert.All(errors, e => Assert.IsType<ArgumentOutOfRangeException>(e));
-        Assert.Equal(2, errors.Count);
+        Assert.Equal(3, errors.Count);
 
         meter.DisConnect();
         Assert.True(instrument.Wait(5000));

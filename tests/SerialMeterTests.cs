@@ -143,7 +143,7 @@ public class SerialMeterTests : DeviceTests
         Assert.Equal(-12.34, meter.GetPower("1310"));
         Assert.Equal(new[] { "*idn\n", "set wavelength[1310nm]\n", "get wavelength\n", "get power\n" }, fake.Texts);
 
-        Assert.Equal(-12.34, meter.GetPower("1310"));
+        Assert.Equal(-12.34, InGerman(() => meter.GetPower("1310")));
         Assert.Equal("get power\n", fake.Texts.Last());
         Assert.Equal(5, fake.Requests.Count);
 
@@ -159,11 +159,11 @@ public class SerialMeterTests : DeviceTests
         var meter = Connect();
 
         Assert.True(meter.SetLinear("1550", 3, -10, isLevelFirstPoint: true));
-        Assert.True(meter.SetLinear("1550", 3, -30.5, isTotalFinalPoint: true));
-        Assert.True(meter.SetRatio("1310", -7.25));
+        Assert.True(InGerman(() => meter.SetLinear("1550", 3, -30.5, isTotalFinalPoint: true)));
+        Assert.True(InGerman(() => meter.SetRatio("1310", -7.25)));
         Assert.True(meter.WipeRatio());
         Assert.True(meter.WipeEEPROM());
-        Assert.Equal(3.725, meter.GetVolt("1550", false, 2));
+        Assert.Equal(3.725, InGerman(() => meter.GetVolt("1550", false, 2)));
 
         Assert.Empty(errors);
         Assert.Equal(new[]

@@ -148,7 +148,7 @@ namespace GLib.Device
             catch
             {
             }
-            throw new AnalysisException("Identify Error: " + data);
+            throw new AnalysisException("Identify Error: " + BitConverter.ToString(data.ToArray()));
         }
         [ProtocolMode(ProtocolMode.Ask)]
         [Timeout(2000)]
@@ -162,7 +162,7 @@ namespace GLib.Device
                 var wavelength = GetWavelengthCode(wave);
                 // Each two-digit group of the value is read as hex, so the decimal digits are
                 // packed as BCD. For example, 12.5 becomes "12.50", giving 0x12 and 0x50.
-                var arr = param.ToString("f2").Split('.');
+                var arr = param.ToString("f2", System.Globalization.CultureInfo.InvariantCulture).Split('.');
                 byte high = byte.Parse(arr[0], System.Globalization.NumberStyles.HexNumber);
                 byte low = byte.Parse(arr[1], System.Globalization.NumberStyles.HexNumber);
                 return new List<byte> { 0x53, 0x45, 0x54, wavelength, high, low };

@@ -135,13 +135,15 @@ namespace GLib.Device
         {
             try
             {
-                InvokeProtocol("SetAttValue", param);
+                if (!InvokeProtocol("SetAttValue", param))
+                    return false;
             }
-            catch
+            catch (Exception e)
             {
+                CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(e));
                 return false;
             }
-            // The cache is updated only when the command did not throw.
+            // The cache is updated only when the device accepted the command.
             _currentAttValue = param;
             return true;
         }

@@ -77,7 +77,7 @@ namespace GLib.Device
             {
                 double wavele;
 
-                if (Double.TryParse(wavelength, out wavele) && this.CheckOPMParam(channel, wavele))
+                if (!Double.TryParse(wavelength, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out wavele) || this.CheckOPMParam(channel, wavele))
                     throw new ArgumentOutOfRangeException("参数超出范围");
 
                 // The wavelength is set only when it differs from the cached one.

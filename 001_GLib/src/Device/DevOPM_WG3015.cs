@@ -68,9 +68,8 @@ namespace GLib.Device
         {
             try
             {
-                // Parsing uses the current culture, so the decimal separator depends on the
-                // machine's settings.
-                if (!double.TryParse(wavelength, out double wlValue))
+                // The wavelength is read with a dot for decimals, whatever the machine's culture.
+                if (!double.TryParse(wavelength, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double wlValue))
                     throw new ArgumentException("字符异常");
                 int setWavelength = GetOpmWavelength(wlValue);
                 // The wavelength command is skipped when the cached wavelength already matches.

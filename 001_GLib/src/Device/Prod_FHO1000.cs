@@ -76,9 +76,10 @@ namespace GLib.Device
             }
             catch(Exception e)
             {
-                // A failure at any step skips ExitSetMode, so the meter may be left in calibration
-                // mode; the caller only sees false and the event.
+                // A failure at any step still leaves calibration mode; the caller only sees false
+                // and the event.
                 CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(e));
+                try { InvokeProtocol("ExitSetMode", null); } catch { }
 
                 return false;
             }

@@ -110,8 +110,8 @@ namespace GLib.Device
         {
             try
             {
-                // If any step throws, the later steps, including ExitSetMode, are not sent. The caller
-                // then only sees false.
+                // If any step throws, the later steps are not sent, but ExitSetMode still is. The
+                // caller then only sees false.
                 InvokeProtocol("EnterSetMode", null);
                 // This waits one second after EnterSetMode before the wavelength and ratio are sent.
                 Task.Delay(1000).Wait();
@@ -125,6 +125,7 @@ namespace GLib.Device
                 // Failures are reported through the event rather than rethrown, so callers must
                 // subscribe to learn the cause.
                 CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(e));
+                try { InvokeProtocol("ExitSetMode", null); } catch { }
                 return false;
             }
         }

@@ -122,7 +122,7 @@ namespace GLib.Device
       string pattern = @"^-?(0|[1-9][\d]*).[\d]{2}(?=(dBm)?[\r\n]+)";
       Match match = Regex.Match(ret, pattern);
       if (match.Success)
-        return double.Parse(match.Value);
+        return double.Parse(match.Value, System.Globalization.CultureInfo.InvariantCulture);
       else
         throw new AnalysisException("返回值异常：" + ret);
     }
@@ -196,7 +196,7 @@ namespace GLib.Device
       if (data.Count > 12 && data[0] == 0xAA && data[1] == 0x02)
         return true;
       else
-        throw new AnalysisException(string.Format("返回值异常：{0}", data));
+        throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
     }
 
     [Analysis("GetPower")]
@@ -225,7 +225,7 @@ namespace GLib.Device
         return (double)Math.Round(10 * Math.Log10(watts), 2);
       }
       else
-        throw new AnalysisException(string.Format("返回值异常：{0}", data));
+        throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
     }
 
     [Analysis("CalSave")]
@@ -248,7 +248,7 @@ namespace GLib.Device
       if (data.Count > 12 && data[0] == 0xAA && data[1] == 0x03 && data[2] == 0x04)
         return true;
       else
-        throw new AnalysisException(string.Format("返回值异常：{0}", data));
+        throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
     }
 
     [Analysis("SetRatio")]
@@ -273,7 +273,7 @@ namespace GLib.Device
       if (data.Count > 12 && data[0] == 0xAA && data[1] == 0x03 && data[2] == 0x03)
         return true;
       else
-        throw new AnalysisException(string.Format("返回值异常：{0}", data));
+        throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
     }
 
     [Analysis("SetLinearPoint")]
@@ -313,7 +313,7 @@ namespace GLib.Device
       if (data.Count > 12 && data[0] == 0xAA && data[1] == 0x03 && data[2] == 0x02)
         return true;
       else
-        throw new AnalysisException(string.Format("返回值异常：{0}", data));
+        throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
     }
 
     [Obsolete]
@@ -350,15 +350,15 @@ namespace GLib.Device
     }
 
     /// <summary>
-    /// Returns the level byte at index 4 of the reply, and only for a set-mode reply with byte 3
-    /// equal to 0x01.
+    /// Returns the level byte at index 4 of the reply, for a set-mode reply with byte 3 equal to
+    /// 0x01 (enter) or 0x00 (exit).
     /// </summary>
     public int AnalysisSetMode(List<byte> data)
     {
-      if (data.Count > 12 && data[0] == 0xAA && data[1] == 0x03 && data[2] == 0x01 && data[3] == 0x01)
+      if (data.Count > 12 && data[0] == 0xAA && data[1] == 0x03 && data[2] == 0x01 && (data[3] == 0x01 || data[3] == 0x00))
         return data[4];
       else
-        throw new AnalysisException(string.Format("返回值异常：{0}", data));
+        throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
     }
 
     [Analysis("WipeEEPROM")]
@@ -390,7 +390,7 @@ namespace GLib.Device
       if (data.Count > 12 && data[0] == 0xAA && data[1] == 0x03)
         return true;
       else
-        throw new AnalysisException(string.Format("返回值异常：{0}", data));
+        throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
     }
 
     /// <summary>

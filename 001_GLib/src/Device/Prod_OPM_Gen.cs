@@ -116,8 +116,13 @@ namespace GLib.Device
             catch (Exception ex)
             {
                 // Errors are not rethrown. The return value is false and the detail goes only to
-                // CommExceptionEvent subscribers.
+                // CommExceptionEvent subscribers. A failed second point still leaves set mode,
+                // without saving.
                 CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(ex));
+                if (!isLevelFirstPoint)
+                {
+                    try { ExitSetMode(false); } catch { }
+                }
                 return false;
             }
         }
@@ -353,7 +358,7 @@ namespace GLib.Device
                 }
 
 
-                // Any exception here skips ExitSetMode below and goes straight to the catch.
+                // Any exception here skips ExitSetMode below; the catch leaves set mode instead.
                 double? result = this.InvokeProtocol("GetVolt");
 
                 if (!isInCalModel)
@@ -365,6 +370,10 @@ namespace GLib.Device
             catch (Exception ex)
             {
                 CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(ex));
+                if (!isInCalModel)
+                {
+                    try { ExitSetMode(false); } catch { }
+                }
                 return default;
             }
         }
@@ -397,9 +406,10 @@ namespace GLib.Device
                                     catch (Exception ex)
                                     {
                                         // Any parser failure surfaces as AnalysisException
-                                        // carrying only the original message, so callers can tell
-                                        // parse errors from transport errors.
-                                        throw new AnalysisException(ex.Message);
+                                        // carrying the parser's own message (not the reflection
+                                        // wrapper's), so callers can tell parse errors from
+                                        // transport errors.
+                                        throw new AnalysisException((ex.InnerException ?? ex).Message);
                                     }
                                 }) : null,
                                 d.to != null ? TimeSpan.FromMilliseconds(d.timeout) : TimeSpan.Zero

@@ -98,6 +98,11 @@ namespace GLib.Device
             catch (Exception e)
             {
                 CommExceptionEvent?.Invoke(this,new CommExceptionEventArgs(e));
+                // A failed later point still closes the mode, without saving.
+                if (!isLevelFirstPoint)
+                {
+                    try { ExitSetMode(false); } catch { }
+                }
                 return false;
             }
         }
@@ -233,9 +238,8 @@ namespace GLib.Device
                 if (currentWavelength != wavelength)
                 {
                     bool isSet = InvokeProtocol("SetWavelength", wavelength, VerifyWavelength);
-                    // The cache is updated after the protocol call returns without throwing; the
-                    // returned flag is not checked, so a false result still marks the wavelength
-                    // as current.
+                    // The cache is updated only after the device accepted the wavelength.
+                    if (!isSet) throw new NotSupportedException("设置失败");
                     currentWavelength = wavelength;
                     // Blocks the calling thread for WAVEDELAY ms, 1000 by default, after every
                     // wavelength change.

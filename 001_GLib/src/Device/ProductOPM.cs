@@ -162,11 +162,11 @@ namespace GLib.Device
         [Analysis(nameof(CheckOk))]
         public virtual List<byte> SetTime()
         {
-            // DateTime.Now is read separately for each field, so a call that straddles a minute or
-            // midnight boundary can mix parts of two times. Example for 5 March 2024 14:07: "set
-            // time[24-03-05-14-07]".
-            return Encoding.UTF8.GetBytes($"set time[{DateTime.Now:yy}" +
-                $"-{DateTime.Now:MM}-{DateTime.Now:dd}-{DateTime.Now:HH}-{DateTime.Now:mm}]\n").ToList();
+            // DateTime.Now is read once, so all fields are of one moment. Example for 5 March 2024
+            // 14:07: "set time[24-03-05-14-07]".
+            var now = DateTime.Now;
+            return Encoding.UTF8.GetBytes($"set time[{now:yy}" +
+                $"-{now:MM}-{now:dd}-{now:HH}-{now:mm}]\n").ToList();
         }
 
         [Timeout(2000)]
@@ -208,9 +208,8 @@ namespace GLib.Device
         [Analysis(nameof(SetLevel))]
         public virtual List<byte> SetLevel(int level)
         {
-            // level can never be both below 0 and above 10, so this test never throws and any int
-            // is sent.
-            if (level < 0 && level > 10)
+            // Levels 0 to 10 are sent; any other throws.
+            if (level < 0 || level > 10)
                 throw new ArgumentOutOfRangeException("档位参数超出范围：" + level);
 
             return Encoding.UTF8.GetBytes($"cal level[{level}]\n").ToList();
@@ -237,16 +236,15 @@ namespace GLib.Device
         [Analysis(nameof(CheckOk))]
         public virtual List<byte> SetLinearPoint(int point_1or2, double power)
         {
-            // As written, this test never throws, so any point number reaches the command.
-            if (point_1or2 < 1 && point_1or2 > 2)
+            // Only points 1 and 2 reach the command.
+            if (point_1or2 < 1 || point_1or2 > 2)
                 throw new ArgumentOutOfRangeException("线性点超出范围：" + point_1or2);
 
             if (power < -100 || power > 100)
                 throw new ArgumentOutOfRangeException("档位参数超出范围：" + power);
 
-            // Power is rounded to two decimals and formatted with the current culture, so a
-            // culture using a comma writes e.g. "-12,35".
-            var cmd = $"cal point[{point_1or2}] power[{Math.Round(power, 2)}]\n";
+            // Power is rounded to two decimals and written with a dot, e.g. "-12.35".
+            var cmd = FormattableString.Invariant($"cal point[{point_1or2}] power[{Math.Round(power, 2)}]\n");
 
             return Encoding.UTF8.GetBytes(cmd).ToList();
         }
@@ -259,7 +257,7 @@ namespace GLib.Device
             // Both bounds are exclusive, so -100 and 50 are rejected; the value is rounded to one
             // decimal.
             if (param > -100 && param < 50)
-                return Encoding.UTF8.GetBytes($"set power[{Math.Round(param, 1)}]\n").ToList();
+                return Encoding.UTF8.GetBytes(FormattableString.Invariant($"set power[{Math.Round(param, 1)}]\n")).ToList();
             else
                 throw new ArgumentOutOfRangeException("超出范围：" + param);
         }
@@ -284,14 +282,14 @@ namespace GLib.Device
         {
             var str = Encoding.UTF8.GetString(data.ToArray());
             // Needs exactly three decimals before a V or v and a line break, e.g. "3.725V\r\n"
-            // gives 3.725. The unescaped dot matches any character, and double.Parse uses the
-            // current culture.
+            // gives 3.725. The unescaped dot matches any character; the value is read with a dot
+            // for decimals.
             var pattern = @"^(0|[1-9][\d]*).[\d]{3}(?=[vV][\r\n]+)";
             var match = Regex.Match(str, pattern);
 
             if (match.Success)
             {
-                return double.Parse(match.Value);
+                return double.Parse(match.Value, System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {

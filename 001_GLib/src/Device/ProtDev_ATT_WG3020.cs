@@ -77,7 +77,7 @@ namespace GLib.Device
                  
             }
 
-            throw new AnalysisException("Identify Error: " + data);
+            throw new AnalysisException("Identify Error: " + BitConverter.ToString(data.ToArray()));
 
         }
 
@@ -93,7 +93,7 @@ namespace GLib.Device
         public double GetAttValue(List<byte> data)
         {
             if (data.Count != 16 || data[0] != 170 || data[1] != 0x01)
-                throw new AnalysisException(string.Format("返回值异常：{0}", data));
+                throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
 
             // The attenuation comes back as BCD in bytes 13 and 14: 0x12, 0x34 reads as 12.34.
             byte att1 = data[13];
@@ -110,14 +110,14 @@ namespace GLib.Device
             if (!CheckAttParam(param))
                 throw new ArgumentOutOfRangeException("param", "衰减值超出范围");
 
-            // Splits the value into four BCD digits: 12.34 gives a=1, b=2, c=3, d=4, so att1 =
-            // 0x12 and att2 = 0x34.
-            var a = (int)param / 10;
-            var b = (int)param % 10;
-            var c = ((int)(param * 10)) % 10;
-            // Rounding only the hundredths digit avoids losing it to binary error, e.g. 12.34 *
-            // 100 being just under 1234.
-            var d = ((int)Math.Round(param * 100)) % 10;
+            // Splits the value, rounded to hundredths, into four BCD digits: 12.34 gives a=1, b=2,
+            // c=3, d=4, so att1 = 0x12 and att2 = 0x34. Rounding first keeps binary error, e.g.
+            // 12.34 * 100 being just under 1234, and a carry such as 12.996 to 13.00 whole.
+            var hundredths = (int)Math.Round(param * 100);
+            var a = hundredths / 1000;
+            var b = hundredths / 100 % 10;
+            var c = hundredths / 10 % 10;
+            var d = hundredths % 10;
 
             var att1 = (byte)((a << 4) | b);
             var att2 = (byte)((c << 4) | d);
@@ -130,7 +130,7 @@ namespace GLib.Device
             if (data.Count == 16 && data[0] == 170 && data[1] == 0x02)
                 return true;
 
-            throw new AnalysisException(string.Format("返回值异常：{0}", data));
+            throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
         }
 
         [ProtocolMode(Protocol.ProtocolMode.Ask)]
@@ -153,7 +153,7 @@ namespace GLib.Device
             if (data.Count == 16 && data[0] == 170 && data[1] == 0x02 && data[2] == 0x01)
                 return true;
 
-            throw new AnalysisException(string.Format("返回值异常：{0}", data));
+            throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
         }
 
         #endregion

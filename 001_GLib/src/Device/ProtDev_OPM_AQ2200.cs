@@ -72,7 +72,7 @@ namespace GLib.Device
             }
             // A non-matching reply and an exception thrown by the check both end in
             // AnalysisException.
-            throw new AnalysisException("Identify Error: " + data);
+            throw new AnalysisException("Identify Error: " + Encoding.UTF8.GetString(data.ToArray()));
         }
         [ProtocolMode(ProtocolMode.Send)]
         public List<byte> SetContinuousMeasure(int solt, int channel)
@@ -113,7 +113,7 @@ namespace GLib.Device
         {
             // The wavelength is sent with one decimal and an NM unit, e.g. 1550 becomes
             // "1550.0NM".
-            return Encoding.UTF8.GetBytes($":SENSE{solt}:CHANNEL{channel}:POWER:WAVELENGTH {Math.Round(wavelength,1):f1}NM\n").ToList();
+            return Encoding.UTF8.GetBytes(FormattableString.Invariant($":SENSE{solt}:CHANNEL{channel}:POWER:WAVELENGTH {Math.Round(wavelength,1):f1}NM\n")).ToList();
         }
 
         [ProtocolMode(ProtocolMode.Ask)]
@@ -140,7 +140,7 @@ namespace GLib.Device
                     // The reply is in metres, so it is scaled to nm. For example,
                     // "+1.55000000E-006" gives 1.55 × 10^-6 × 10^9 = 1550.0.
                     var strArr = str.Split('E');
-                    double x = Convert.ToDouble(strArr[0]);
+                    double x = Convert.ToDouble(strArr[0], System.Globalization.CultureInfo.InvariantCulture);
                     double y = Math.Pow(10, Convert.ToInt16(strArr[1]));
                     return Math.Round(x * y * Math.Pow(10, 9),1);
                 }
@@ -172,7 +172,7 @@ namespace GLib.Device
                 if (Regex.Match(str, reg).Success)
                 {
                     var strArr = str.Split('E');
-                    double x = Convert.ToDouble(strArr[0]);
+                    double x = Convert.ToDouble(strArr[0], System.Globalization.CultureInfo.InvariantCulture);
                     double y = Math.Pow(10, Convert.ToInt16(strArr[1]));
                     // The power is already in dBm and is rounded to two decimals. For example,
                     // "-1.23450000E+001" gives -12.35.

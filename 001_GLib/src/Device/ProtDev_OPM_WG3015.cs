@@ -57,7 +57,7 @@ namespace GLib.Device
 
             }
 
-            throw new AnalysisException("Identify Error: " + data);
+            throw new AnalysisException("Identify Error: " + BitConverter.ToString(data.ToArray()));
 
         }
     
@@ -85,7 +85,7 @@ namespace GLib.Device
         public double GetPower(List<byte> data)
         {
             if (data.Count != 16 || data[0] != 170 || data[1] != 0x01 || data[2] != 0x00)
-                throw new AnalysisException(string.Format("返回值异常：{0}", data));
+                throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
 
             // Byte 7 is the sign flag and bytes 8 and 9 hold the power as BCD, so 1, 0x12, 0x34
             // gives -12.34.
@@ -113,14 +113,16 @@ namespace GLib.Device
             if (data.Count == 16 && data[0] == 170 && data[1] == 0x02 && data[2] == 0x01)
                 return true;
 
-            throw new AnalysisException(string.Format("返回值异常：{0}", data));
+            throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
         }
 
         private byte GetWavelengthCode(int wavelength)
         {
-            // An unsupported wavelength yields index -1, whose low byte is 0xFF; only that low
-            // byte is sent.
-            var code = BitConverter.GetBytes(WavelengthArr.ToList().IndexOf(wavelength));
+            // An unsupported wavelength is refused before anything is sent.
+            var index = WavelengthArr.ToList().IndexOf(wavelength);
+            if (index < 0)
+                throw new ArgumentOutOfRangeException(nameof(wavelength), "不是支持的波长");
+            var code = BitConverter.GetBytes(index);
 
             return code[0];
         }

@@ -55,7 +55,7 @@ namespace GLib.Device
 
             }
 
-            throw new AnalysisException("Identify Error: " + data);
+            throw new AnalysisException("Identify Error: " + BitConverter.ToString(data.ToArray()));
 
         }
 
@@ -76,7 +76,7 @@ namespace GLib.Device
             if (data.Count == 8 && data[0] == 170 && data[1] == 0x02)
                 return true;
 
-            throw new AnalysisException(string.Format("返回值异常：{0}", data));
+            throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
         }
   
         [ProtocolMode(Protocol.ProtocolMode.Ask)]
@@ -93,7 +93,7 @@ namespace GLib.Device
             if (data.Count == 8 && data[0] == 170 && data[1] == 0x01)
                 return Convert.ToInt32(data[2]);
 
-            throw new AnalysisException(string.Format("返回值异常：{0}", data));
+            throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));
         }
 
         public bool CheckOSParam(int channel)

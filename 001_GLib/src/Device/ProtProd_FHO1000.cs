@@ -204,8 +204,7 @@ namespace GLib.Device
                 }
             }
             catch { }
-            // Concatenating the List<byte> prints its type name, not the bytes received.
-            throw new AnalysisException("Identify Error: " + data);
+            throw new AnalysisException("Identify Error: " + Encoding.UTF8.GetString(data.ToArray()));
         }
 
         [Analysis(nameof(CheckOk))]
@@ -265,9 +264,9 @@ namespace GLib.Device
         public List<byte> SetTime()
         {
             // Sent as two-digit year, month, day, hour, minute, second from local time, e.g. "24
-            // 03 07 09 05 01". DateTime.Now is read six times, so a second or day rollover between
-            // reads can mix fields.
-            var param = string.Format("{0} {1} {2} {3} {4} {5}", DateTime.Now.ToString("yy"), DateTime.Now.Month.ToString("00"), DateTime.Now.Day.ToString("00"), DateTime.Now.Hour.ToString("00"), DateTime.Now.Minute.ToString("00"), DateTime.Now.Second.ToString("00"));
+            // 03 07 09 05 01". The clock is read once, so all fields are of one moment.
+            var now = DateTime.Now;
+            var param = string.Format("{0} {1} {2} {3} {4} {5}", now.ToString("yy"), now.Month.ToString("00"), now.Day.ToString("00"), now.Hour.ToString("00"), now.Minute.ToString("00"), now.Second.ToString("00"));
             return Encoding.UTF8.GetBytes("sys_time " + param + "\n").ToList();
         }
 
@@ -307,11 +306,10 @@ namespace GLib.Device
         [Timeout(5000)]
         public List<byte> SetRatio(double param)
         {
-            // Exclusive range; the value is rounded to one decimal place and formatted with the
-            // current culture, so a comma decimal separator would reach the device as is.
+            // Exclusive range; the value is rounded to one decimal place and written with a dot.
             if (param > -100 && param < 50)
             {
-                return Encoding.UTF8.GetBytes(string.Format("set power[{0}]\n", Math.Round(param, 1))).ToList();
+                return Encoding.UTF8.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, "set power[{0}]\n", Math.Round(param, 1))).ToList();
             }
             else
             {
@@ -390,13 +388,14 @@ namespace GLib.Device
             var xml = Encoding.UTF8.GetString(data.ToArray());
             // Long calibration replies must begin with "rcv ok" and end in a bracketed status tag
             // followed by line breaks; any of [ok], [err], [Error] or [warning] counts as a
-            // complete reply, so this only confirms the run finished, not that it passed.
+            // complete reply, and only a last tag of [ok] counts as passed.
             var isMatch = @"^rcv ok[\r\n \S]+(\[ok]|\[err]|\[Error]|\[warning])[ \S]+([\r\n]+$)";
             try
             {
-                if (Regex.IsMatch(xml, isMatch))
+                var match = Regex.Match(xml, isMatch);
+                if (match.Success)
                 {
-                    return true;
+                    return match.Groups[1].Value == "[ok]";
                 }
             }
             catch { }
@@ -542,7 +541,7 @@ namespace GLib.Device
                 var match = Regex.Match(xml, isMatch);
                 if (match.Success)
                 {
-                    return Convert.ToDouble(match.Value.Replace("\r", "").Replace("\n", ""));
+                    return Convert.ToDouble(match.Value.Replace("\r", "").Replace("\n", ""), System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
             catch { }

@@ -195,7 +195,7 @@ namespace GLib.Device
                 return true;
             }
 
-            throw new AnalysisException($"返回值异常：{data}");
+            throw new AnalysisException($"返回值异常：{BitConverter.ToString(data.ToArray())}");
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace GLib.Device
                 return BitConverter.ToInt16(data.Skip(5).Take(2).Reverse().ToArray(), 0);
             }
 
-            throw new AnalysisException($"返回值异常：{data}");
+            throw new AnalysisException($"返回值异常：{BitConverter.ToString(data.ToArray())}");
         }
 
         /// <summary>
@@ -304,7 +304,7 @@ namespace GLib.Device
                 // A reply for another record, such as a stale frame, is rejected.
                 if (id != _gethisId)
                 {
-                    throw new AnalysisException($"返回值异常：{data}");
+                    throw new AnalysisException($"返回值异常：{BitConverter.ToString(data.ToArray())}");
                 }
 
                 List<string> ret = new List<string>();
@@ -366,7 +366,7 @@ namespace GLib.Device
                 return ret;
             }
 
-            throw new AnalysisException($"返回值异常：{data}");
+            throw new AnalysisException($"返回值异常：{BitConverter.ToString(data.ToArray())}");
         }
 
         /// <summary>
@@ -432,7 +432,7 @@ namespace GLib.Device
             }
             else
             {
-                throw new AnalysisException($"返回值异常：{data}");
+                throw new AnalysisException($"返回值异常：{BitConverter.ToString(data.ToArray())}");
             }
         }
 
@@ -509,7 +509,7 @@ namespace GLib.Device
                 return true;
             }
 
-            throw new AnalysisException($"返回值异常：{data}");
+            throw new AnalysisException($"返回值异常：{BitConverter.ToString(data.ToArray())}");
         }
 
         /// <summary>

@@ -56,8 +56,7 @@ namespace GLib.Device
             {
             }
 
-            // This message is built from the List object itself, not from its decoded text.
-            throw new AnalysisException("Identify Error: " + data);
+            throw new AnalysisException("Identify Error: " + Encoding.UTF8.GetString(data.ToArray()));
         }
 
         [ProtocolMode(ProtocolMode.Ask)]
@@ -99,7 +98,7 @@ namespace GLib.Device
             Match ma = Regex.Match(str, pattern);
             if (ma.Success)
             {
-                return double.Parse(ma.Value);
+                return double.Parse(ma.Value, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             throw new AnalysisException("返回值异常：" + str);
@@ -180,9 +179,8 @@ namespace GLib.Device
             Match ma = Regex.Match(str, pattern);
             if (ma.Success)
             {
-                // Parsing follows the current culture, so a comma decimal separator culture may
-                // fail or misread values.
-                return ma.Value.Split(',').Select(x => float.Parse(x)).ToList();
+                // The values are read with a dot for decimals, whatever the machine's culture.
+                return ma.Value.Split(',').Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToList();
             }
 
             throw new AnalysisException("返回值异常：" + str);
@@ -207,8 +205,8 @@ namespace GLib.Device
         public string GetThresholdName(List<byte> data)
         {
             string str = Encoding.UTF8.GetString(data.ToArray());
-            // The matched name keeps its line break character.
-            string pattern = @"[\S]+(?:[\r\n])";
+            // The name runs up to its line break, which is not part of it.
+            string pattern = @"[\S]+(?=[\r\n])";
             Match ma = Regex.Match(str, pattern);
             if (ma.Success)
             {
@@ -245,9 +243,8 @@ namespace GLib.Device
             {
                 if (verify(wavelength))
                 {
-                    // Values are sent with two decimals in the order pass, warning, fail, and "f2"
-                    // uses the current culture.
-                    return Encoding.UTF8.GetBytes($"set threshold[{thdId - 1}] {wavelength}[{pass:f2},{warning:f2},{fail:f2}]\n").ToList();
+                    // Values are sent with two decimals and a dot in the order pass, warning, fail.
+                    return Encoding.UTF8.GetBytes(FormattableString.Invariant($"set threshold[{thdId - 1}] {wavelength}[{pass:f2},{warning:f2},{fail:f2}]\n")).ToList();
                 }
                 else
                 {

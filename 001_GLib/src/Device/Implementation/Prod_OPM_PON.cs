@@ -115,6 +115,11 @@ namespace GLib.Device.Implementation
             catch (Exception ex)
             {
                 CommExceptionEvent?.Invoke(this, new CommExceptionEventArgs(ex));
+                // A failed second point still leaves set mode, without saving.
+                if (!isLevelFirstPoint)
+                {
+                    try { InvokeProtocol("ExitSetMode"); } catch { }
+                }
                 return false;
             }
         }
@@ -186,14 +191,14 @@ namespace GLib.Device.Implementation
                     {
                         // An analysis parser is attached only to Receive-mode methods whose
                         // Analysis attribute names a method taking List<byte>; a parser failure is
-                        // rethrown as AnalysisException carrying the message.
+                        // rethrown as AnalysisException carrying the parser's own message.
                         try
                         {
                             return d.se.analysis?.Invoke(ProtProd_OPM_PON.GetInstance(), new object[] { data });
                         }
                         catch (Exception ex)
                         {
-                            throw new AnalysisException(ex.Message);
+                            throw new AnalysisException((ex.InnerException ?? ex).Message);
                         }
                     }
                     : (AnalysisDelegate)null,

@@ -213,11 +213,11 @@ namespace GLib.Device.Implementation
             try
             {
                 bool result = InvokeProtocol("SetThreshold", index, thresholds);
-                // Only index 10 is followed by Save, and its result replaces the SetThreshold
-                // result, so a failed set followed by a successful save still returns true.
+                // Only index 10 is followed by Save; the call succeeds only if both the set and the
+                // save do.
                 if (index == 10)
                 {
-                    result = InvokeProtocol("Save");
+                    result &= (bool)InvokeProtocol("Save");
                 }
                 return result;
             }
@@ -315,7 +315,7 @@ namespace GLib.Device.Implementation
                   {
                       // Any parser failure, including a reflection wrapper, is rethrown as
                       // AnalysisException carrying only the message.
-                      throw new AnalysisException(ex.Message);
+                      throw new AnalysisException((ex.InnerException ?? ex).Message);
                   }
               }) : null,
               d.d.d.to != null ? TimeSpan.FromMilliseconds(d.timeout) : TimeSpan.Zero));
