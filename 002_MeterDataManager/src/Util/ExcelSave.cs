@@ -164,11 +164,11 @@ namespace Meter_Data_Manager.Util
 
         private void NewSheet(bool thresholdEnable)
         {
-            // Column widths are in 1/256 of a character, so 3600 is about 14 characters. Row
-            // heights are in twips, so 420 is 21 pt.
+            // Column widths are in 1/256 of a character, so 3600 is about 14 characters; the
+            // default width is in whole characters. Row heights are in twips, so 420 is 21 pt.
             sheet1 = xssfworkbook.CreateSheet(CreateTime);
             sheet1.DefaultRowHeight = 420;
-            sheet1.DefaultColumnWidth = 4700;
+            sheet1.DefaultColumnWidth = 4700 / 256;
             sheet1.SetColumnWidth(0, 3600);
             sheet1.SetColumnWidth(1, 3600);
             sheet1.SetColumnWidth(2, 3600);

@@ -114,14 +114,15 @@ public partial class MainWindowViewModel : ObservableObject
 
     private void Dut_IdentifyEvent(object sender, EventArgs e)
     {
-        // The sender must be in the current pass's list. IndexOf works on the list as it stands
-        // when the event fires.
+        // IndexOf works on the list as it stands when the event fires; a meter of an earlier pass
+        // is no longer in it, and is selected all the same.
         var index = availableDuts.IndexOf(sender as Prod_OPM_Gen);
-        idnEvents[index].Set();
+        if (index >= 0)
+            idnEvents[index].Set();
         // Cancelling stops later passes. A new source is created in ConnectDut before any rescan.
         dutConnCTS.Cancel();
 
-        dut = availableDuts[index];
+        dut = sender as Prod_OPM_Gen;
         Status = "Connected";
 
         CanExcuteDut = true;
@@ -130,9 +131,9 @@ public partial class MainWindowViewModel : ObservableObject
     private void Dut_ConnectEvent(object sender, GLib.IO.ConnectEventArgs e)
     {
         var index = availableDuts.IndexOf(sender as Prod_OPM_Gen);
-        // Only a disconnect of the selected meter restarts the search. Other probed ports are
-        // ignored.
-        if (availableDuts[index].Equals(dut) && e.IsConnect == false)
+        // Only a disconnect of the selected meter object restarts the search. Other probed ports,
+        // and meters of an earlier pass, are ignored.
+        if (index >= 0 && availableDuts[index] == dut && e.IsConnect == false)
         {
             ConnectDut();
             Status = "Disconnected";
@@ -148,6 +149,7 @@ public partial class MainWindowViewModel : ObservableObject
         if (!dut.IsConnect()) return;
 
         RecordCollection = new();
+        CanExcuteFile = false;
         Status = "Uploading";
         UseTime = "";
 
@@ -198,11 +200,13 @@ public partial class MainWindowViewModel : ObservableObject
             else
             {
                 await Application.Current.Dispatcher.InvokeAsync(() => { Status = "Upload Failed"; });
+                return;
             }
         }
         catch (Exception ex)
         {
             await Application.Current.Dispatcher.InvokeAsync(() => { Status = "Error: " + ex.Message; });
+            return;
         }
         sw.Stop();
         string timeem;
@@ -302,10 +306,10 @@ public partial class MainWindowViewModel : ObservableObject
             int i = 0;
             while (File.Exists(FullFilePathPdf))
             {
-                // The pattern replaces an optional "_digit" suffix before ".xlsx" with "_i". For
+                // The pattern replaces an optional "_number" suffix before ".xlsx" with "_i". For
                 // example, "report.xlsx" becomes "report_0.xlsx", then "report_1.xlsx", until no
                 // PDF of that name exists.
-                var pattern = "(?=[\\S ]+)(_\\d)?.xlsx";
+                var pattern = "(?=[\\S ]+)(_\\d+)?.xlsx";
                 FilePath = Regex.Replace(FilePath, pattern, "_" + i.ToString() + ".xlsx");
                 i++;
             }
@@ -374,11 +378,13 @@ public partial class MainWindowViewModel : ObservableObject
 
         ExcelFile workbook = null;
 
+        // Only an xlsx made here for the print is removed afterwards; a saved report stays.
+        var isTemporary = !File.Exists(FullFilePath);
         // The workbook is generated and loaded while the print dialog is open, so both wait times
         // overlap.
         var t = Task.Run(async () =>
         {
-            if (!File.Exists(FullFilePath))
+            if (isTemporary)
             {
                 var t = SaveXlsx();
                 await t;
@@ -389,8 +395,10 @@ public partial class MainWindowViewModel : ObservableObject
 
         if (printDialog.ShowDialog() != true)
         {
-            // The temporary xlsx is removed when printing is cancelled.
-            File.Delete(FullFilePath);
+            // The temporary xlsx is removed when printing is cancelled, once it has been written.
+            await Task.WhenAny(t);
+            if (isTemporary)
+                File.Delete(FullFilePath);
             Status = "Printing aborted";
             return;
         }
@@ -404,9 +412,10 @@ public partial class MainWindowViewModel : ObservableObject
         var documentPaginator = workbook.ConvertToXpsDocument(xpsSaveOptions).GetFixedDocumentSequence().DocumentPaginator;
         printDialog.PrintDocument(documentPaginator, "Printing " + FilePath);
 
-        // After printing, the xlsx is deleted, so only Save or SavePdf leaves a file in the Report
-        // folder.
-        File.Delete(FullFilePath);
+        // After printing, a temporary xlsx is deleted, so only Save or SavePdf leaves a file in the
+        // Report folder.
+        if (isTemporary)
+            File.Delete(FullFilePath);
         Status = "Print Finish";
     }
 
@@ -414,7 +423,8 @@ public partial class MainWindowViewModel : ObservableObject
     async void PreView()
     {
         UseTime = "";
-        if (!File.Exists(FullFilePath))
+        var isTemporary = !File.Exists(FullFilePath);
+        if (isTemporary)
         {
             var t = SaveXlsx();
             await t;
@@ -425,8 +435,10 @@ public partial class MainWindowViewModel : ObservableObject
         preview.WindowStartupLocation = WindowStartupLocation.CenterScreen;
         preview.ShowDialog();
 
-        // The xlsx produced for the preview is removed once the modal window closes.
-        File.Delete(FullFilePath);
+        // The xlsx produced for the preview is removed once the modal window closes; a saved
+        // report stays.
+        if (isTemporary)
+            File.Delete(FullFilePath);
         Status = "Preview Finish";
     }
 
