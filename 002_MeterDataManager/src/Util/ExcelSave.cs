@@ -392,10 +392,11 @@ namespace Meter_Data_Manager.Util
             int i = 0;
             while (File.Exists(filePath))
             {
-                // Replaces an existing _digit suffix before .xlsx, or appends one. For example,
-                // t.xlsx becomes t_0.xlsx, and then t_1.xlsx if that name is also taken.
+                // Replaces an existing _digit suffix of the first name before .xlsx, or appends one.
+                // For example, t.xlsx becomes t_0.xlsx, and then t_1.xlsx, and t_10.xlsx, if those
+                // names are also taken.
                 string pattern = @"(?=[\S ]+)(_\d)?.xlsx";
-                fileName = Regex.Replace(fileName, pattern, "_" + i.ToString() + ".xlsx");
+                fileName = Regex.Replace(CreateTime + ".xlsx", pattern, "_" + i.ToString() + ".xlsx");
                 filePath = fileDir + "\\" + fileName;
                 i++;
             }

@@ -304,13 +304,14 @@ public partial class MainWindowViewModel : ObservableObject
         {
             var workbook = ExcelFile.Load(FullFilePath);
             int i = 0;
+            var savedFilePath = FilePath;
             while (File.Exists(FullFilePathPdf))
             {
-                // The pattern replaces an optional "_number" suffix before ".xlsx" with "_i". For
-                // example, "report.xlsx" becomes "report_0.xlsx", then "report_1.xlsx", until no
-                // PDF of that name exists.
-                var pattern = "(?=[\\S ]+)(_\\d+)?.xlsx";
-                FilePath = Regex.Replace(FilePath, pattern, "_" + i.ToString() + ".xlsx");
+                // The pattern replaces an optional "_digit" suffix of the saved name before
+                // ".xlsx" with "_i". For example, "report.xlsx" becomes "report_0.xlsx", then
+                // "report_1.xlsx", and "report_10.xlsx", until no PDF of that name exists.
+                var pattern = "(?=[\\S ]+)(_\\d)?.xlsx";
+                FilePath = Regex.Replace(savedFilePath, pattern, "_" + i.ToString() + ".xlsx");
                 i++;
             }
             workbook.Save(FullFilePathPdf, new PdfSaveOptions
