@@ -170,7 +170,7 @@ public class OtherMeterTests : DeviceTests
 
         Assert.Equal(2, meter.GetHistoryCount());
         Assert.Equal(new[] { "1310nm", "-30.00", "0", "2", "0" }, meter.GetHistory(0));
-        Assert.Equal(new[] { "1550nm", "15.00", "-25.00", "1", "0" }, meter.GetHistory(1));
+        Assert.Equal(new[] { "1550nm", "15.00", "-25.00", "1", "0" }, InGerman(() => meter.GetHistory(1)));
         Assert.True(meter.SetThresholdSet(3, thresholds));
         Assert.Equal(thresholds, meter.GetThresholdSet(3).Select(v => (float)Math.Round(v, 3)));
         Assert.True(meter.SetThresholdSet(10, thresholds));

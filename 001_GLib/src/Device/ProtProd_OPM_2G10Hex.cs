@@ -330,7 +330,7 @@ namespace GLib.Device
                             // Pow(10, Log10(x)) gives back x, so this range reports the stored
                             // float in linear units.
                             var power = Math.Pow(10, Math.Log10(BitConverter.ToSingle(ref_byte, 0)));
-                            ret.Add(power.ToString("f2"));
+                            ret.Add(power.ToString("f2", System.Globalization.CultureInfo.InvariantCulture));
                             ret.Add("0"); //功率值
                             ret.Add("0"); //未启用
                             break;
@@ -340,7 +340,7 @@ namespace GLib.Device
                             // Stored value is linear power; 10·log10 turns it into dBm, so 0.001
                             // becomes -30.00.
                             var power = 10 * Math.Log10(BitConverter.ToSingle(ref_byte, 0));
-                            ret.Add(power.ToString("f2"));
+                            ret.Add(power.ToString("f2", System.Globalization.CultureInfo.InvariantCulture));
                             ret.Add("0"); //功率值
                             ret.Add("2");
                             break;
@@ -354,8 +354,8 @@ namespace GLib.Device
                             var db = 10 * Math.Log10(BitConverter.ToSingle(power_byte, 0));
                             // First field is reference minus power in dB, for example -10.00 -
                             // (-25.00) = 15.00.
-                            ret.Add((power - db).ToString("f2"));
-                            ret.Add(db.ToString("f2"));
+                            ret.Add((power - db).ToString("f2", System.Globalization.CultureInfo.InvariantCulture));
+                            ret.Add(db.ToString("f2", System.Globalization.CultureInfo.InvariantCulture));
                             ret.Add("1");
                             break;
                         }
