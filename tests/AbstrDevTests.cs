@@ -41,7 +41,8 @@ public class AbstrDevTests : DeviceTests
 
         public object Call(string name, params object[] pms) => InvokeProtocol(name, pms);
 
-        public Task<object> Start(string name, params object[] pms) => Task.Run(() => Call(name, pms));
+        /// <summary>The call waits on a thread of its own, not on one of the pool's.</summary>
+        public Task<object> Start(string name, params object[] pms) => Task.Factory.StartNew(() => Call(name, pms), TaskCreationOptions.LongRunning);
     }
 
     private TextDev Dev(out FakeSerialDevice fake)
@@ -83,10 +84,10 @@ public class AbstrDevTests : DeviceTests
         Assert.Equal(false, Ended(answer));
 
         var beat = dev.Start("Beat");
-        Thread.Sleep(500);
+        // The timer ticks on pool threads, which a two-core machine may take a while to add.
+        Assert.True(SpinWait.SpinUntil(() => { lock (fake.Requests) return fake.Texts.Contains("beat\n"); }, 5000));
         dev.Cancel();
         Assert.IsType<TaskCanceledException>(Ended(beat));
-        Assert.Contains("beat\n", fake.Texts);
         // A pause, so the fake does not take the last beat and the next request as one.
         Thread.Sleep(100);
         Assert.Equal("hi\n", Ended(dev.Start("Echo", "hi")));
