@@ -338,7 +338,6 @@ namespace GLib.Device
                     {
                         if(protocol.Timespan != 0)
                         {
-                            this.isRunning = true;
                             this.isElapsed = false;
                             this.intervalTimer.Interval = protocol.Timespan;
                             this.intervalTimer.AutoReset = true;
