@@ -201,7 +201,7 @@ namespace GLib.Device
                                                  {
                                                      // A parser is attached only when an
                                                      // AnalysisAttribute names a method taking List<byte>
-                                                     // and the mode is RawData; any other protocol gets a
+                                                     // and the mode is Ask; any other protocol gets a
                                                      // null parser.
                                                      try
                                                      {
@@ -216,7 +216,7 @@ namespace GLib.Device
                                                      }
                                                  })
                                                  : null,
-                                                 to != null ? TimeSpan.FromMilliseconds((double)timeout) : TimeSpan.Zero);
+                                                 to != null ? TimeSpan.FromMilliseconds(timeout) : TimeSpan.Zero);
             Protocols = methods.ToList();
         }
         #endregion

@@ -222,7 +222,7 @@ namespace GLib.Device
         float watts = BitConverter.ToSingle(
             new byte[] { data[5], data[6], data[7], data[8] }, 0);
         // Watts are converted to dBm, rounded to 2 places; a reading of 0 gives negative infinity.
-        return (double)Math.Round(10 * Math.Log10(watts), 2);
+        return Math.Round(10 * Math.Log10(watts), 2);
       }
       else
         throw new AnalysisException(string.Format("返回值异常：{0}", BitConverter.ToString(data.ToArray())));

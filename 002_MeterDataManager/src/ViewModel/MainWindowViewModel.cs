@@ -95,15 +95,14 @@ public partial class MainWindowViewModel : ObservableObject
 
                 for(int i = 0;  i < pns.Length; i++)
                 {
-                    var j = i;
-                    availableDuts[j].IdentifyEvent += Dut_IdentifyEvent;
-                    availableDuts[j].ConnectEvent += Dut_ConnectEvent;
+                    availableDuts[i].IdentifyEvent += Dut_IdentifyEvent;
+                    availableDuts[i].ConnectEvent += Dut_ConnectEvent;
                             
-                    idnEvents[j] = new AutoResetEvent(false);
-                    availableDuts[j].Connect();
+                    idnEvents[i] = new AutoResetEvent(false);
+                    availableDuts[i].Connect();
                     // Each port gets up to 2 s to identify itself. For example, three silent ports
                     // make a pass take about 6 s plus connect time.
-                    if (idnEvents[j].WaitOne(2000))
+                    if (idnEvents[i].WaitOne(2000))
                     {
                         return;
                     }
@@ -209,18 +208,18 @@ public partial class MainWindowViewModel : ObservableObject
             return;
         }
         sw.Stop();
-        string timeem;
+        string minutesText;
         // Only the Minutes component is used, so hours are dropped. For example, 75 s shows as
         // "1min 15s".
         if (sw.Elapsed.Minutes > 0)
         {
-            timeem = $"{sw.Elapsed.Minutes}min ";
+            minutesText = $"{sw.Elapsed.Minutes}min ";
         }
         else
         {
-            timeem = "";
+            minutesText = "";
         }
-        UseTime = $"{timeem}{sw.Elapsed.Seconds}s";
+        UseTime = $"{minutesText}{sw.Elapsed.Seconds}s";
 
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
@@ -270,9 +269,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         Status = "Saving";
         UseTime = "";
-        var t = SaveXlsx();
-        await t;
-        FilePath = t.Result;
+        FilePath = await SaveXlsx();
 
         Status = "Saved, Path:" + FilePath;
     }
@@ -294,12 +291,10 @@ public partial class MainWindowViewModel : ObservableObject
 
         var sw = Stopwatch.StartNew();
         UseTime = "";
-        var t = SaveXlsx();
-        await t;
-        FilePath = t.Result;
+        FilePath = await SaveXlsx();
         // The workbook's path is captured here, before the loop below can rename FilePath, so the
         // delete at the end removes the intermediate xlsx that was actually loaded.
-        string excelPath = FullFilePath.Clone() as string;
+        string excelPath = FullFilePath;
         await Task.Run(() =>
         {
             var workbook = ExcelFile.Load(FullFilePath);
@@ -323,16 +318,16 @@ public partial class MainWindowViewModel : ObservableObject
         Status = "Saved, Path:" + FilePathPdf;
 
         sw.Stop();
-        string timeem;
+        string minutesText;
         if (sw.Elapsed.Minutes > 0)
         {
-            timeem = $"{sw.Elapsed.Minutes}min";
+            minutesText = $"{sw.Elapsed.Minutes}min";
         }
         else
         {
-            timeem = "";
+            minutesText = "";
         }
-        UseTime = $"{timeem}{sw.Elapsed.Seconds}s";
+        UseTime = $"{minutesText}{sw.Elapsed.Seconds}s";
     }
 
     [RelayCommand]
@@ -357,16 +352,16 @@ public partial class MainWindowViewModel : ObservableObject
             Status = "Clean up Failed";
         }
         sw.Stop();
-        string timeem;
+        string minutesText;
         if (sw.Elapsed.Minutes > 0)
         {
-            timeem = $"{sw.Elapsed.Minutes}min";
+            minutesText = $"{sw.Elapsed.Minutes}min";
         }
         else
         {
-            timeem = "";
+            minutesText = "";
         }
-        UseTime = $"{timeem}{sw.Elapsed.Seconds}s";
+        UseTime = $"{minutesText}{sw.Elapsed.Seconds}s";
     }
 
     [RelayCommand]
@@ -387,9 +382,7 @@ public partial class MainWindowViewModel : ObservableObject
         {
             if (isTemporary)
             {
-                var t = SaveXlsx();
-                await t;
-                FilePath = t.Result;
+                FilePath = await SaveXlsx();
             }
             workbook = ExcelFile.Load(FullFilePath);
         });
@@ -427,9 +420,7 @@ public partial class MainWindowViewModel : ObservableObject
         var isTemporary = !File.Exists(FullFilePath);
         if (isTemporary)
         {
-            var t = SaveXlsx();
-            await t;
-            FilePath = t.Result;
+            FilePath = await SaveXlsx();
         }
 
         var preview = new PreviewWindow(FullFilePath);

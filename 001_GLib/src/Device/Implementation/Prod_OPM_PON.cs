@@ -189,7 +189,7 @@ namespace GLib.Device.Implementation
                     pms => d.se.se.d.d.d.mi.Invoke(ProtProd_OPM_PON.GetInstance(), pms) as List<byte>,
                     d.se.analysis != null && d.se.se.d.d.d.mode.ProtocolMode == Protocol.ProtocolMode.Ask ? data =>
                     {
-                        // An analysis parser is attached only to Receive-mode methods whose
+                        // An analysis parser is attached only to Ask-mode methods whose
                         // Analysis attribute names a method taking List<byte>; a parser failure is
                         // rethrown as AnalysisException carrying the parser's own message.
                         try
