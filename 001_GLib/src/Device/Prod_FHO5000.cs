@@ -81,7 +81,7 @@ namespace GLib.Device
                     new AnalysisDelegate(
                         (List<byte> data) =>
                         {
-                            // An analyzer is attached only in ProtocolMode.One. In any other mode
+                            // An analyzer is attached only in ProtocolMode.Ask. In any other mode
                             // the analysis attribute is ignored.
                             try
                             {
